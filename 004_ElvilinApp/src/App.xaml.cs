@@ -1,0 +1,101 @@
+using System;
+using System.Threading.Tasks;
+using Elvilin.App.Composition;
+using Elvilin.App;
+using Elvilin.Core.Diagnostics;
+using Elvilin.Core.Download;
+using Elvilin.Core.Heartbeat;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.UI.Xaml;
+
+namespace Elvilin.App;
+
+/// <summary>
+/// Provides application-specific behavior to supplement the default Application class.
+/// </summary>
+public partial class App : Application
+{
+    private Window? _window;
+    public static IServiceProvider Services { get; private set; } = default!;
+    public static Window MainWindow { get; private set; } = default!;
+
+    /// <summary>
+    /// Initializes the singleton application object.  This is the first line of authored code
+    /// executed, and as such is the logical equivalent of main() or WinMain().
+    /// </summary>
+    public App()
+    {
+        InitializeComponent();
+        UnhandledException += (_, args) => AppLog.Error("app", "unhandled UI exception", args.Exception);
+    }
+
+    /// <summary>
+    /// Invoked when the application is launched.
+    /// </summary>
+    /// <param name="args">Details about the launch request and process.</param>
+    protected override void OnLaunched(Microsoft.UI.Xaml.LaunchActivatedEventArgs args)
+    {
+        AppLog.Info("app", $"launch log={AppLog.FilePath}");
+        Services = ServiceConfiguration.Build();
+        AppNotificationService.Register();
+        _window = new MainWindow();
+        MainWindow = _window;
+        Elvilin.Chat.WinUI.Controls.AppWindowHost.Window = _window;
+        _window.Activate();
+        // Not awaited so the window shows immediately; heartbeat and download restore wait for the
+        // first config sync.
+        _ = StartRuntimeServicesAsync((MainWindow)_window);
+        Program.ActivationUriReceived += Program_ActivationUriReceived;
+        // Handles a link passed on launch plus any that arrived before the handler above was
+        // attached, so none are lost.
+        QueueActivation(ParseUri(Program.InitialCommandLineUri));
+        foreach (var uri in Program.TakePendingActivationUris()) QueueActivation(ParseUri(uri));
+    }
+
+    private static async Task StartRuntimeServicesAsync(MainWindow mainWindow)
+    {
+        // Heartbeat and restore depend on synced configuration; if this task never completes,
+        // neither ever starts.
+        await mainWindow.InitialConfigReady;
+        Services.GetRequiredService<HeartbeatScheduler>().Start();
+        _ = RestoreDownloadsAsync();
+        AppLog.Info("app", "runtime services started after initial config sync");
+    }
+
+
+    /// <summary>
+    /// forward protocol activation to the main window
+    /// </summary>
+    private void Program_ActivationUriReceived(object? sender, string e)
+    {
+        QueueActivation(ParseUri(e));
+    }
+
+    private void QueueActivation(Uri? uri)
+    {
+        // Invalid or relative links parse to null and are dropped; links arriving before the
+        // window exists are dropped too.
+        if (uri is null || _window is not MainWindow window) return;
+        // Marshals onto the window's UI thread, since activation events may come from another
+        // thread.
+        window.DispatcherQueue.TryEnqueue(async () => await window.HandleExternalUriAsync(uri));
+    }
+
+    private static Uri? ParseUri(string? value)
+        => Uri.TryCreate(value, UriKind.Absolute, out var uri) ? uri : null;
+
+    private static async Task RestoreDownloadsAsync()
+    {
+        // Fire-and-forget caller, so failures are logged here rather than becoming unobserved task
+        // exceptions.
+        try
+        {
+            await Services.GetRequiredService<DownloadManager>().InitializeAsync();
+            AppLog.Info("app", "download manager restored");
+        }
+        catch (Exception ex)
+        {
+            AppLog.Error("app", "download manager restore failed", ex);
+        }
+    }
+}
