@@ -71,3 +71,15 @@ public sealed record HeartbeatBalanceItem
     [JsonPropertyName("spent")]
     public double Spent { get; init; }
 }
+
+public sealed record HeartbeatBatchResponse
+{
+    [JsonPropertyName("ok")]
+    public bool Ok { get; init; }
+
+    [JsonPropertyName("items")]
+    public List<HeartbeatBalanceItem> Items { get; init; } = [];
+
+    [JsonPropertyName("errors")]
+    public List<string>? Errors { get; init; }
+}

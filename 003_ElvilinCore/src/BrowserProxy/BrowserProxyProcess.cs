@@ -8,17 +8,17 @@ namespace Elvilin.Core.BrowserProxy;
 public enum BrowserProxyFailureKind
 {
     None,
-    Authentication,
-    QuotaExhausted,
-    ApiNotFound,
-    Dns,
-    Timeout,
+    Unauthenticated,
+    QuotaExceeded,
+    ServerNotSupported,
+    DnsResolution,
+    Connection,
     Tls,
-    CoreMissing,
-    CoreIncompatible,
+    ProxyComponentMissing,
+    ProxyComponentOutdated,
     Handshake,
     ProcessExited,
-    ServiceUnavailable,
+    AccountAuthority,
     Unknown
 }
 

@@ -1,5 +1,4 @@
 using Elvilin.Core.Api;
-using Elvilin.Core.BrowserProxy.Diagnostics;
 using Elvilin.Core.Diagnostics;
 using Elvilin.Core.Network;
 
@@ -172,7 +171,7 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
             throw new BrowserProxyException(
                 401,
                 "请先登录会员账号。",
-                Stage: BrowserProxyStage.Account);
+                stage: BrowserProxyStage.Account);
 
         await _lifecycle.WaitAsync(ct).ConfigureAwait(false);
         try
@@ -198,8 +197,8 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
                 throw new BrowserProxyException(
                     started.Error?.StatusCode ?? 0,
                     started.Error?.Message ?? "代理计费会话创建失败。",
-                    Stage: BrowserProxyStage.SessionStart,
-                    ApiPath: "/api/browser-vpn/session/start");
+                    stage: BrowserProxyStage.SessionStart,
+                    apiPath: "/api/browser-vpn/session/start");
             var snapshot = started.Value;
             _sessionId = snapshot.SessionId;
             _lastRawBytes = EffectiveRawBytes(snapshot);
@@ -302,8 +301,8 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
             throw new BrowserProxyException(
                 result.Error?.StatusCode ?? 0,
                 result.Error?.Message ?? "代理状态读取失败。",
-                Stage: BrowserProxyStage.StateRefresh,
-                ApiPath: "/api/browser-vpn/session/state");
+                stage: BrowserProxyStage.StateRefresh,
+                apiPath: "/api/browser-vpn/session/state");
         ApplySnapshot(result.Value);
     }
 

@@ -5,7 +5,7 @@ namespace Elvilin.Core.Heartbeat;
 /// <summary>
 /// Контракт пула клиентских подключений на стороне GUI-процесса.
 /// Реализуется каждой активной сессией (торрент, magnet, HTTP) и проходит
-/// drain → POST → commit в <see cref="HeartbeatOrchestrator"/>. Не отвечает за
+/// drain → POST → commit в <see cref="HeartbeatScheduler"/>. Не отвечает за
 /// <c>needPeers</c> (это вопрос exchange/state machine), только за пул и его дренаж.
 /// </summary>
 public interface IHeartbeatSource
@@ -17,10 +17,10 @@ public interface IHeartbeatSource
     /// Собирает накопленные в пуле peers и флаги, атомарно очищает пул и возвращает
     /// payload, готовый к сериализации. Не делает сетевых вызовов.
     /// </summary>
-    Task<HeartbeatPayload> DrainAsync(CancellationToken ct = default);
+    Task<HeartbeatPayload?> DrainAsync(CancellationToken ct = default);
 
     /// <summary>
-    /// Вызывается <see cref="HeartbeatOrchestrator"/> строго после успешного POST
+    /// Вызывается <see cref="HeartbeatScheduler"/> строго после успешного POST
     /// heartbeat. Сессия обрабатывает <c>evictPeers</c>, <c>accelerateMode</c>,
     /// <c>uploadAllowed</c> идемпотентно (повторный вызов по той же информации не
     /// должен ломать состояние). Метод не должен бросать исключения наружу — внутренние
