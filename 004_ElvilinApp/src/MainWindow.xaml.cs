@@ -157,7 +157,7 @@ public sealed partial class MainWindow : Window
         // Pages are prewarmed at low priority only after the config is ready, because their URLs
         // and contents depend on it.
         DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, PrewarmPages);
-        if (homeAction is HomeRefreshAction.InitialBuild or HomeRefreshAction.Recreate)
+        if (homeAction is HomeRefreshAction.Create or HomeRefreshAction.Recreate)
         {
             // The previous home page is disposed before it is replaced. This matters because it
             // may hold web views.
@@ -1021,7 +1021,7 @@ public sealed partial class MainWindow : Window
         }
         var homeUrl = _config.BuildVipUrl(snapshot.LegacyHomeUrl, data, "home", "", "magcoin", "home");
         AppLog.Info("url", $"tab=home mode={snapshot.Mode} configured={!string.IsNullOrWhiteSpace(snapshot.LegacyHomeUrl)}");
-        return new WebTabPage(homeUrl, BlankExternal, homePage: true);
+        return new WebTabPage(homeUrl, BlankExternal, preserveStateOnReattach: true);
     }
 
     private static UIElement BuildConfigSyncStatus()
@@ -1053,7 +1053,7 @@ public sealed partial class MainWindow : Window
         var data = App.Services.GetRequiredService<AppData>();
         var url = _config.BuildVipUrl(configuredUrl, data, name, "", "magcoin", name);
         AppLog.Info("url", $"tab={name} appInfoKey={urlKey} raw={configuredUrl} url={url}");
-        return new WebTabPage(url, BlankExternal, homePage: name.Equals("home", StringComparison.OrdinalIgnoreCase));
+        return new WebTabPage(url, BlankExternal, preserveStateOnReattach: name.Equals("home", StringComparison.OrdinalIgnoreCase));
     }
 
     /// <summary>

@@ -1,6 +1,6 @@
 namespace Elvilin.Core.Download;
 
-public sealed record MagnetLink(string InfoHash, string? DisplayName, IReadOnlyList<string> Trackers);
+public sealed record ParsedMagnet(string InfoHash, string? DisplayName, IReadOnlyList<string> Trackers);
 
 public static class MagnetParser
 {
@@ -10,7 +10,7 @@ public static class MagnetParser
     /// Reads xt=urn:btih (40 hex or 32 base32 characters; the hash comes back as 40 lower-case hex),
     /// dn and tr. Throws FormatException for anything else.
     /// </summary>
-    public static MagnetLink Parse(string magnetUri)
+    public static ParsedMagnet Parse(string magnetUri)
     {
         var text = magnetUri?.Trim() ?? "";
         if (!text.StartsWith("magnet:?", StringComparison.OrdinalIgnoreCase))
@@ -28,7 +28,7 @@ public static class MagnetParser
             else if (key == "dn") name = value;
             else if (key == "tr") trackers.Add(value);
         }
-        return new MagnetLink(hash ?? throw new FormatException("磁力链接缺少 btih 信息哈希。"), name, trackers);
+        return new ParsedMagnet(hash ?? throw new FormatException("磁力链接缺少 btih 信息哈希。"), name, trackers);
     }
 
     private static string NormalizeHash(string value)

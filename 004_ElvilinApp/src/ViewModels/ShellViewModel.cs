@@ -17,6 +17,7 @@ public sealed partial class TabItemVm : ObservableObject
     public string Name { get; }
     public string Text { get; }
     public string Glyph { get; }
+    public override string ToString() => Text;
 
     public TabItemVm(string name, string text, string glyph)
     {

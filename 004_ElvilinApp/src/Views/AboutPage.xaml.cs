@@ -1,5 +1,4 @@
 using Elvilin.App;
-using Elvilin.App.Chat;
 using Elvilin.Chat.Core.Contracts;
 using Elvilin.Chat.WinUI.Controls;
 using Elvilin.App.Config;
@@ -128,7 +127,7 @@ public sealed partial class AboutPage : UserControl
                     DeferAccountUiRefreshUntilOverlayClosed(item.Name);
                 }
             }),
-            onNavigated: uri =>
+            onNavigation: uri =>
             {
                 if (!string.Equals(item.Name, "vip", StringComparison.OrdinalIgnoreCase)) return;
                 var detected = LooksLikeLogoutNavigation(uri);

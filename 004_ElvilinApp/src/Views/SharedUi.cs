@@ -47,7 +47,7 @@ internal static class SharedUi
         // only when that resource is absent.
         var stroke = Application.Current.Resources.TryGetValue("TextFillColorPrimaryBrush", out var brush) && brush is Brush b
             ? b
-            : new SolidColorBrush(Colors.Black);
+            : new SolidColorBrush(Microsoft.UI.Colors.Black);
         Microsoft.UI.Xaml.Shapes.Path Line(string data)
         {
             // Path data is parsed through XAML because the mini-language string has no direct
@@ -113,7 +113,7 @@ internal static class SharedUi
             Child = new TextBlock
             {
                 Text = "M",
-                Foreground = new SolidColorBrush(Colors.White),
+                Foreground = new SolidColorBrush(Microsoft.UI.Colors.White),
                 FontWeight = Microsoft.UI.Text.FontWeights.Black,
                 FontSize = size * 0.62,
                 HorizontalAlignment = HorizontalAlignment.Center,

@@ -10,7 +10,6 @@ using Elvilin.Core.Api;
 using Elvilin.Core.BrowserProxy;
 using Elvilin.Core.Download;
 using Elvilin.Core.Network;
-using Elvilin.Core.Pages;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.UI;
 using Microsoft.UI.Dispatching;
