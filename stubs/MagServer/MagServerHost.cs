@@ -264,6 +264,7 @@ public static class MagServerHost
                 ? Results.File(path, "text/plain; charset=utf-8")
                 : Results.NotFound();
         });
+        ChatServer.Map(app);
         return app;
     }
 
