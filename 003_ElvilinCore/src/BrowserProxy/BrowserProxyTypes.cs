@@ -36,6 +36,11 @@ public static class BrowserProxyFailureClassifier
             switch (e)
             {
                 case BrowserProxyException proxy when proxy.Kind != BrowserProxyFailureKind.Unknown: return proxy.Kind;
+                // The proxy core's own failures (BrowserProxyProcessManager): not there, another
+                // protocol version, or a broken handshake.
+                case FileNotFoundException: return BrowserProxyFailureKind.ProxyComponentMissing;
+                case NotSupportedException: return BrowserProxyFailureKind.ProxyComponentOutdated;
+                case InvalidDataException: return BrowserProxyFailureKind.Handshake;
                 case SocketException { SocketErrorCode: SocketError.HostNotFound or SocketError.NoData or SocketError.TryAgain }:
                     return BrowserProxyFailureKind.DnsResolution;
                 case AuthenticationException: return BrowserProxyFailureKind.Tls;
