@@ -156,7 +156,7 @@ public sealed partial class MainWindow : Window
         _initialConfigReady.TrySetResult(true);
         // Pages are prewarmed at low priority only after the config is ready, because their URLs
         // and contents depend on it.
-        DispatcherQueue.TryEnqueue(DispatcherQueuePriority.Low, PrewarmPages);
+        DispatcherQueue.TryEnqueue(Microsoft.UI.Dispatching.DispatcherQueuePriority.Low, PrewarmPages);
         if (homeAction is HomeRefreshAction.Create or HomeRefreshAction.Recreate)
         {
             // The previous home page is disposed before it is replaced. This matters because it

@@ -54,7 +54,7 @@ public static class Program
         // Unpackaged, so the scheme is registered for this executable at each start.
         ActivationRegistrationManager.RegisterForProtocolActivation(Scheme, Environment.ProcessPath + ",0", "Elvilin", Environment.ProcessPath);
         InitialCommandLineUri = ExtractUri(activation) ?? FindUri(args);
-        Application.Start(_ =>
+        Application.Start(p =>
         {
             SynchronizationContext.SetSynchronizationContext(new DispatcherQueueSynchronizationContext(DispatcherQueue.GetForCurrentThread()));
             _ = new App();

@@ -593,7 +593,7 @@ namespace Elvilin.App.Views
         /// The lookup order is a member URL from the config, then a plain publishUrl override, then
         /// a URL built from the server base. It returns an empty string when none is available.
         /// </summary>
-        private static string BuildPublishPromoUrl()
+        internal static string BuildPublishPromoUrl()
         {
             var config = App.Services.GetRequiredService<MacConfig>();
             var appData = App.Services.GetRequiredService<AppData>();
