@@ -163,8 +163,11 @@ public sealed class MacConfig
 
     private static bool IsTrue(string? value) => value?.Trim().ToLowerInvariant() is "1" or "true" or "yes" or "on";
 
-    /// <summary>Parses "key:value|key:value"; keys ignore case, values keep later colons.</summary>
-    private static Dictionary<string, string> ParseRecord(string line)
+    /// <summary>
+    /// Parses "key:value|key:value". Only the first ':' splits, so values may contain colons such
+    /// as URLs. Parts without a key are dropped, a later duplicate key wins, and keys ignore case.
+    /// </summary>
+    internal static Dictionary<string, string> ParseRecord(string line)
     {
         var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var part in line.Split('|', StringSplitOptions.RemoveEmptyEntries))
