@@ -197,7 +197,7 @@ public sealed class DownloadManager
     {
         if (Find(infoHash) is not { } record) return;
         if (SessionOf(infoHash) is { } session) await session.PauseAsync().ConfigureAwait(false);
-        record.Status = TaskStatus.Paused;
+        await OnUiAsync(() => record.Status = TaskStatus.Paused).ConfigureAwait(false);
         await SaveAsync(record).ConfigureAwait(false);
     }
 
@@ -224,11 +224,11 @@ public sealed class DownloadManager
         if (record.DownloadTypeValue != DownloadType.Http) await _engine.DeleteTaskStateAsync(infoHash).ConfigureAwait(false);
         await _persistence.DeleteAsync(infoHash).ConfigureAwait(false);
         lock (_records) _records.Remove(infoHash);
-        OnUi(() =>
+        await OnUiAsync(() =>
         {
             var index = IndexOf(infoHash);
             if (index >= 0) _tasks.RemoveAt(index);
-        });
+        }).ConfigureAwait(false);
         if (deleteFiles) DeleteFiles(record, files);
         AppLog.Info("download", $"removed hash={infoHash} files={(deleteFiles ? files.Count : 0)}");
     }
@@ -238,9 +238,9 @@ public sealed class DownloadManager
         if (Find(infoHash) is not { } record) return;
         if (SessionOf(infoHash) is { } session)
         {
-            record.CheckState = TaskCheckState.Checking;
+            await OnUiAsync(() => record.CheckState = TaskCheckState.Checking).ConfigureAwait(false);
             try { await session.RecheckAsync().ConfigureAwait(false); }
-            finally { record.CheckState = TaskCheckState.None; }
+            finally { await OnUiAsync(() => record.CheckState = TaskCheckState.None).ConfigureAwait(false); }
             ApplySnapshot(record, session.GetProgressSnapshot());
         }
         else
@@ -258,9 +258,12 @@ public sealed class DownloadManager
         var files = KnownFilePaths(record);
         if (record.DownloadTypeValue != DownloadType.Http) await _engine.DeleteTaskStateAsync(infoHash).ConfigureAwait(false);
         DeleteFiles(record, files);
-        record.UpdateLiveProgress(0, record.TotalSize, 0, 0, 0);
-        record.Notes = "";
-        record.Status = TaskStatus.FetchingMetadata;
+        await OnUiAsync(() =>
+        {
+            record.UpdateLiveProgress(0, record.TotalSize, 0, 0, 0);
+            record.Notes = "";
+            record.Status = TaskStatus.FetchingMetadata;
+        }).ConfigureAwait(false);
         await StartSessionAsync(record, verify: false).ConfigureAwait(false);
         await SaveAsync(record).ConfigureAwait(false);
     }
@@ -268,7 +271,7 @@ public sealed class DownloadManager
     public async Task SetAccelerateAsync(string infoHash, bool enabled)
     {
         if (Find(infoHash) is not { } record) return;
-        record.AccelerateEnabled = enabled;
+        await OnUiAsync(() => record.AccelerateEnabled = enabled).ConfigureAwait(false);
         if (SessionOf(infoHash) is { } session) await session.SetAccelerateModeAsync(enabled).ConfigureAwait(false);
         await SaveAsync(record).ConfigureAwait(false);
     }
@@ -286,8 +289,11 @@ public sealed class DownloadManager
         var missing = KnownFilePaths(record).FirstOrDefault(p => !File.Exists(p));
         if (missing is null) return record;
         await StopSessionAsync(infoHash).ConfigureAwait(false);
-        record.Status = TaskStatus.Error;
-        record.Notes = "本地文件缺失：" + missing;
+        await OnUiAsync(() =>
+        {
+            record.Status = TaskStatus.Error;
+            record.Notes = "本地文件缺失：" + missing;
+        }).ConfigureAwait(false);
         await SaveAsync(record).ConfigureAwait(false);
         return record;
     }
@@ -302,12 +308,11 @@ public sealed class DownloadManager
             var metadata = await _engine.PrepareTorrentFileAsync(record.LocalTorrentPath, CacheDirectory).ConfigureAwait(false);
             var session = await _engine.StartTorrentFileAsync(metadata, record.LocalSavePath, forceSeeding: true, uploadModeOverride: record.UploadModeValue).ConfigureAwait(false);
             Attach(record, session);
-            record.Notes = "";
+            await OnUiAsync(() => record.Notes = "").ConfigureAwait(false);
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
-            record.Status = TaskStatus.Error;
-            record.Notes = ex.Message;
+            await FailAsync(record, ex.Message).ConfigureAwait(false);
             throw;
         }
         finally
@@ -320,7 +325,7 @@ public sealed class DownloadManager
     {
         foreach (var record in Snapshot())
         {
-            record.UploadModeValue = mode;
+            await OnUiAsync(() => record.UploadModeValue = mode).ConfigureAwait(false);
             if (SessionOf(record.InfoHash) is { } session)
             {
                 // "disabled" also ends the seeding of finished tasks.
@@ -356,7 +361,8 @@ public sealed class DownloadManager
         return new LiveProgressAggregate(down, up, peers, active);
     }
 
-    private void ApplySnapshot(TorrentTaskRecord record, TaskProgressSnapshot snapshot)
+    /// <summary>Record changes are raised on the UI context, where the list binds to them.</summary>
+    private void ApplySnapshot(TorrentTaskRecord record, TaskProgressSnapshot snapshot) => _ = OnUiAsync(() =>
     {
         var wasDone = record.Progress >= 1 || record.Status is TaskStatus.Completed or TaskStatus.Seeding;
         record.UpdateLiveProgress(snapshot.Progress, snapshot.TotalBytes > 0 ? snapshot.TotalBytes : record.TotalSize,
@@ -369,7 +375,7 @@ public sealed class DownloadManager
             _ = SaveAsync(record);
             TaskCompleted?.Invoke(record);
         }
-    }
+    });
 
     // ---- wallet ----
 
@@ -396,8 +402,11 @@ public sealed class DownloadManager
             if (Find(item.InfoHash) is not { } record) continue;
             var earned = Math.Max(0, item.Earned - record.CurrencyEarned);
             _todayEarned = _todayEarned.Date == today ? (today, _todayEarned.Earned + earned) : (today, earned);
-            record.CurrencyEarned = item.Earned;
-            record.CurrencySpent = item.Spent;
+            _ = OnUiAsync(() =>
+            {
+                record.CurrencyEarned = item.Earned;
+                record.CurrencySpent = item.Spent;
+            });
         }
     }
 
@@ -410,7 +419,8 @@ public sealed class DownloadManager
         foreach (var (record, _) in RunningSessions())
         {
             await StopSessionAsync(record.InfoHash).ConfigureAwait(false);
-            if (record.Status is TaskStatus.Downloading or TaskStatus.FetchingMetadata or TaskStatus.Seeding) record.Status = TaskStatus.Paused;
+            if (record.Status is TaskStatus.Downloading or TaskStatus.FetchingMetadata or TaskStatus.Seeding)
+                await OnUiAsync(() => record.Status = TaskStatus.Paused).ConfigureAwait(false);
             await SaveAsync(record).ConfigureAwait(false);
         }
     }
@@ -487,8 +497,7 @@ public sealed class DownloadManager
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
             AppLog.Error("download", $"start failed hash={record.InfoHash}", ex);
-            record.Status = TaskStatus.Error;
-            record.Notes = ex.Message;
+            await FailAsync(record, ex.Message).ConfigureAwait(false);
             await SaveAsync(record).ConfigureAwait(false);
         }
     }
@@ -541,7 +550,7 @@ public sealed class DownloadManager
     private void Track(TorrentTaskRecord record)
     {
         lock (_records) _records[record.InfoHash] = record;
-        OnUi(() =>
+        _ = OnUiAsync(() =>
         {
             if (IndexOf(record.InfoHash) >= 0) return;
             var index = 0;
@@ -595,10 +604,27 @@ public sealed class DownloadManager
         PreparationStateChanged?.Invoke(state);
     }
 
-    private void OnUi(Action action)
+    private Task FailAsync(TorrentTaskRecord record, string reason) => OnUiAsync(() =>
+    {
+        record.Status = TaskStatus.Error;
+        record.Notes = reason;
+    });
+
+    /// <summary>Runs on the UI context once one is attached (inline when already there or without one).</summary>
+    private Task OnUiAsync(Action action)
     {
         var ui = _ui;
-        if (ui is null || SynchronizationContext.Current == ui) action();
-        else ui.Post(_ => action(), null);
+        if (ui is null || SynchronizationContext.Current == ui)
+        {
+            action();
+            return Task.CompletedTask;
+        }
+        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        ui.Post(_ =>
+        {
+            try { action(); done.SetResult(); }
+            catch (Exception ex) { done.SetException(ex); }
+        }, null);
+        return done.Task;
     }
 }
