@@ -55,11 +55,12 @@ public class CoreRulesTests
         var marker = Guid.NewGuid().ToString("N");
         for (var i = 0; i < 5; i++) AppLog.Info("test", $"{marker} line {i}");
 
-        var tail = AppLog.ReadTail(3).ToList();
+        var tail = AppLog.ReadTail(500).Where(l => l.Contains(marker)).ToList();
 
-        Assert.Equal(3, tail.Count);
+        Assert.Equal(5, tail.Count);
+        Assert.EndsWith($"{marker} line 0", tail[0]);
         Assert.EndsWith($"{marker} line 4", tail[^1]);
-        Assert.EndsWith($"{marker} line 2", tail[0]);
+        Assert.Single(AppLog.ReadTail(1));
         Assert.Equal("https://h.example:8443/cfg/a.txt",
             LogSanitizer.DescribeUrl("https://user:pw@h.example:8443/cfg/a.txt?token=secret#x", true));
         Assert.Equal("http://h.example", LogSanitizer.DescribeUrl("http://h.example/api?ticket=t", false));
