@@ -264,6 +264,10 @@ public static class MagServerHost
                 ? Results.File(path, "text/plain; charset=utf-8")
                 : Results.NotFound();
         });
+        // The service's web pages (home, login, recharge, ...) are not rebuilt: a plain page names
+        // the one asked for; nothing here signs in or takes a payment.
+        app.MapGet("/web/{page}", (string page) => Results.Content(
+            $"<!doctype html><meta charset=utf-8><title>{System.Net.WebUtility.HtmlEncode(page)}</title><p>Stand-in page: {System.Net.WebUtility.HtmlEncode(page)}</p>", "text/html; charset=utf-8"));
         ChatServer.Map(app);
         return app;
     }
