@@ -24,7 +24,7 @@ public class AppRulesTests : IDisposable
         Assert.Equal("magnet:?xt=urn:btih:kept", MyPublishedResourcesPanel.Magnet(resource, local));
         Assert.Equal("magnet:?xt=urn:btih:abcdef0123456789abcdef0123456789abcdef01&dn=Film%20A", MyPublishedResourcesPanel.Magnet(resource, null));
         Assert.Equal("", MyPublishedResourcesPanel.Magnet(resource with { InfoHash = "" }, null));
-        Assert.Equal("2.5 磁力币", MyPublishedResourcesPanel.PriceText(resource));
+        Assert.Equal("2.5000 磁力币", MyPublishedResourcesPanel.PriceText(resource));
         Assert.Equal("免费", MyPublishedResourcesPanel.PriceText(resource with { PricingMode = "free" }));
         Assert.Equal("1.5 MB", MyPublishedResourcesPanel.FormatBytes(1536 * 1024));
         Assert.Equal(["Film A", "Only here"], MyPublishedResourcesPanel.Join([resource], [local, other]).Select(MyPublishedResourcesPanel.DisplayTitle));

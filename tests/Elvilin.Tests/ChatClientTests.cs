@@ -59,7 +59,7 @@ public class ChatClientTests(ServerFixture server) : IDisposable
         Assert.Equal(["hi bob", "hi alice"], aliceView.Select(m => m.Text));
         Assert.Equal(["hi bob", "hi alice"], bobView.Select(m => m.Text));
         Assert.All(aliceView.Concat(bobView), m => Assert.Equal(ChatSendState.Sent, m.SendState));
-        Assert.Equal(a, bobView[0].ConversationId == a ? bobView[0].From : "");
+        Assert.Equal((a, a), (bobView[0].ConversationId, bobView[0].From));
     }
 
     [Fact]
