@@ -12,7 +12,6 @@ public enum TorrentState
     Downloading,
     Seeding,
     Hashing,
-    Stopping,
     Error,
     Metadata
 }
@@ -44,12 +43,14 @@ public sealed class ConnectionMonitor
     public long UploadRate { get; internal set; }
 }
 
-public sealed class ClientEngine(EngineSettings settings, Factories? factories = null)
+public sealed class ClientEngine
 {
     private readonly List<TorrentManager> _torrents = [];
 
-    public EngineSettings Settings { get; } = settings;
-    public Factories Factories { get; } = factories ?? Factories.Default;
+    /// <summary>Taken as the library takes them; with no peer network, none of them applies here.</summary>
+    public ClientEngine(EngineSettings settings, Factories? factories = null)
+    {
+    }
     public IReadOnlyList<TorrentManager> Torrents { get { lock (_torrents) return [.. _torrents]; } }
 
     public Task<TorrentManager> AddAsync(Torrent torrent, string saveDirectory) => Add(new TorrentManager(torrent.InfoHash, torrent, saveDirectory));

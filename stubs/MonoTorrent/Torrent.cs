@@ -1,6 +1,7 @@
 // STAND-IN for the MonoTorrent library (not served by NuGet here): only the members that
-// Elvilin.BT.MagTorrentEngine calls. .torrent and magnet parsing and the piece hash check of data on
-// disk are real; there is no peer network, so a torrent moves no bytes.
+// Elvilin.BT.MagTorrentEngine calls. .torrent parsing and the piece hash check of data on disk are
+// real; magnet links are parsed by Elvilin.Core's MagnetParser, not here. There is no peer network,
+// so a torrent moves no bytes.
 using System.Security.Cryptography;
 using System.Text;
 
@@ -23,11 +24,9 @@ public sealed class InfoHash(byte[] hash) : IEquatable<InfoHash>
 
 public sealed record TorrentFile(string Path, long Length, long StartOffset);
 
-public sealed class MagnetLink(InfoHash infoHash, string? name, IReadOnlyList<string> announceUrls)
+public sealed class MagnetLink(InfoHash infoHash)
 {
     public InfoHash InfoHash { get; } = infoHash;
-    public string? Name { get; } = name;
-    public IReadOnlyList<string> AnnounceUrls { get; } = announceUrls;
 }
 
 public sealed class Torrent

@@ -70,11 +70,11 @@ public class AppLogicTests(ServerFixture server) : IDisposable
     }
 
     [Fact]
-    public void UpdateService_PromptsForANewerVersion_NotForTheSame_AndCarriesTheBlockingType()
+    public void UpdateService_PromptsForANewerVersionWithAPositiveType_NotForTheSameOrTypeZero()
     {
         Assert.Equal((true, 2, false), Decide(5, 2));
         Assert.Equal((false, 0, true), Decide(4, 0));
-        Assert.Equal((true, 3, false), Decide(5, 3));
+        Assert.Equal((false, 0, false), Decide(5, 0));
 
         (bool, int, bool) Decide(int version, int type)
         {

@@ -10,11 +10,12 @@ public class BrowserProxyTests(ServerFixture server)
 {
     private static readonly BrowserProxyEndpoint Endpoint = new("127.0.0.1:8443", "localhost", "cHNr", true);
 
-    private static (BrowserProxySessionCoordinator, BrowserDailyUsageCounter, WalletDisplayProjection) NewCoordinator(MagServiceClient client, string? corePath = null)
+    private static (BrowserProxySessionCoordinator, BrowserDailyUsageCounter, WalletDisplayProjection, BrowserProxyProcessManager) NewCoordinator(MagServiceClient client, string? corePath = null)
     {
         var usage = new BrowserDailyUsageCounter();
         var wallet = new WalletDisplayProjection();
-        return (new BrowserProxySessionCoordinator(client, new BrowserProxyProcessManager(corePath), new BrowserProxyTicketProvider(client), wallet, usage), usage, wallet);
+        var core = new BrowserProxyProcessManager(corePath);
+        return (new BrowserProxySessionCoordinator(client, core, new BrowserProxyTicketProvider(client), wallet, usage), usage, wallet, core);
     }
 
     private static async Task Until(Func<bool> condition)
@@ -28,8 +29,7 @@ public class BrowserProxyTests(ServerFixture server)
     {
         var client = await server.SignedInClientAsync();
         File.WriteAllText(Path.Combine(server.ConfigDir, "page.html"), new string('x', 50_000));
-        var (coordinator, usage, wallet) = NewCoordinator(client);
-        var started = DateTime.Now.AddSeconds(-1);
+        var (coordinator, usage, wallet, core) = NewCoordinator(client);
 
         var state = await coordinator.StartAsync(Endpoint, 60);
         using (var http = new HttpClient(new SocketsHttpHandler { Proxy = new WebProxy("socks5://" + state.SocksAddress), UseProxy = true }))
@@ -38,7 +38,7 @@ public class BrowserProxyTests(ServerFixture server)
         Assert.True(wallet.Snapshot.PendingDisplaySpend > 0);
         var sessionId = coordinator.State.Billing!.SessionId;
 
-        foreach (var core in Process.GetProcessesByName("elvilin-proxy-core").Where(p => p.StartTime >= started)) core.Kill();
+        Process.GetProcessById(core.ProcessId!.Value).Kill();
         await Until(() => coordinator.State is { IsActive: true, IsRecovering: false } s && s.SocksAddress != state.SocksAddress);
 
         await coordinator.StopAsync();
@@ -49,7 +49,7 @@ public class BrowserProxyTests(ServerFixture server)
     [Fact]
     public async Task AMissingCoreProgram_GivesTheComponentMissingFailure()
     {
-        var (coordinator, _, _) = NewCoordinator(await server.SignedInClientAsync(), "/nonexistent/elvilin-proxy-core");
+        var (coordinator, _, _, _) = NewCoordinator(await server.SignedInClientAsync(), "/nonexistent/elvilin-proxy-core");
 
         var error = await Assert.ThrowsAsync<BrowserProxyException>(() => coordinator.StartAsync(Endpoint, 60));
 

@@ -165,11 +165,7 @@ public sealed class MagTorrentEngine : IMagTorrentEngine
         return await add().ConfigureAwait(false);
     }
 
-    private static MagnetLink ToLink(string magnetUri)
-    {
-        var parsed = MagnetParser.Parse(magnetUri);
-        return new MagnetLink(InfoHash.FromHex(parsed.InfoHash), parsed.DisplayName, parsed.Trackers);
-    }
+    private static MagnetLink ToLink(string magnetUri) => new(InfoHash.FromHex(MagnetParser.Parse(magnetUri).InfoHash));
 
     private TorrentManager? Find(string infoHash)
         => Engine.Torrents.FirstOrDefault(t => string.Equals(t.InfoHash.ToHex(), infoHash, StringComparison.OrdinalIgnoreCase));

@@ -27,6 +27,8 @@ public sealed class BrowserProxyProcessManager : IBrowserProxyProcess
 
     public BrowserProxyRuntimeState State { get; private set; } = BrowserProxyRuntimeState.Stopped;
 
+    internal int? ProcessId => _process?.Id;
+
     public event Action<BrowserProxyLocalStats>? StatsChanged;
     public event Action<BrowserProxyProcessExit>? Exited;
 

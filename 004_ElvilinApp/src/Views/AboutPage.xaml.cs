@@ -414,7 +414,16 @@ public sealed partial class AboutPage : UserControl
     /// Parses "key:value|key:value". Only the first ':' splits, so values may contain colons such
     /// as URLs. Parts without a key are dropped, a later duplicate key wins, and keys ignore case.
     /// </summary>
-    private static Dictionary<string, string> ParseKv(string line) => MacConfig.ParseRecord(line);
+    private static Dictionary<string, string> ParseKv(string line)
+    {
+        var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
+        foreach (var part in line.Split('|', StringSplitOptions.RemoveEmptyEntries))
+        {
+            var index = part.IndexOf(':');
+            if (index > 0) values[part[..index].Trim()] = part[(index + 1)..].Trim();
+        }
+        return values;
+    }
 
     /// <summary>
     /// Keys and values are URL-decoded; a part without '=' yields an empty value, and a duplicate
