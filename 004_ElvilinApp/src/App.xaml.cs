@@ -42,24 +42,22 @@ public partial class App : Application
         MainWindow = _window;
         Elvilin.Chat.WinUI.Controls.AppWindowHost.Window = _window;
         _window.Activate();
-        // Not awaited so the window shows immediately; heartbeat and download restore wait for the
-        // first config sync.
-        _ = StartRuntimeServicesAsync((MainWindow)_window);
         Program.ActivationUriReceived += Program_ActivationUriReceived;
-        // Handles a link passed on launch plus any that arrived before the handler above was
-        // attached, so none are lost.
-        QueueActivation(ParseUri(Program.InitialCommandLineUri));
-        foreach (var uri in Program.TakePendingActivationUris()) QueueActivation(ParseUri(uri));
+        // Not awaited so the window shows immediately; heartbeat and download restore wait for the
+        // first config sync. A link passed on launch plus any that arrived before the handler
+        // above was attached are handled once the restore has finished, so none are lost.
+        _ = StartRuntimeServicesAsync((MainWindow)_window, [Program.InitialCommandLineUri, .. Program.TakePendingActivationUris()]);
     }
 
-    private static async Task StartRuntimeServicesAsync(MainWindow mainWindow)
+    private async Task StartRuntimeServicesAsync(MainWindow mainWindow, string?[] launchUris)
     {
         // Heartbeat and restore depend on synced configuration; if this task never completes,
         // neither ever starts.
         await mainWindow.InitialConfigReady;
         Services.GetRequiredService<HeartbeatScheduler>().Start();
-        _ = RestoreDownloadsAsync();
+        await RestoreDownloadsAsync();
         AppLog.Info("app", "runtime services started after initial config sync");
+        foreach (var uri in launchUris) QueueActivation(ParseUri(uri));
     }
 
 

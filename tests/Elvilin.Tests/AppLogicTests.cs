@@ -10,6 +10,7 @@ using Elvilin.Core.BrowserProxy;
 using Elvilin.Core.Download;
 using Elvilin.Core.Heartbeat;
 using Elvilin.Core.Tasks;
+using TaskStatus = Elvilin.Core.Tasks.TaskStatus;
 
 namespace Elvilin.Tests;
 
@@ -97,6 +98,23 @@ public class AppLogicTests(ServerFixture server) : IDisposable
         Assert.Equal(["home", "download", "myResources", "chat"], support.Tabs.Select(t => t.Name));
         Assert.Equal(["home", "download", "myResources"], plain.Tabs.Select(t => t.Name));
         Assert.Equal("下载任务", support.Tabs[1].ToString());
+    }
+
+    [Fact]
+    public async Task DownloadTabBadge_FollowsATasksStatus_ToZeroWhenTheDownloadCompletes()
+    {
+        var client = await server.SignedInClientAsync();
+        File.WriteAllBytes(Path.Combine(server.ConfigDir, "badge.bin"), new byte[200_000]);
+        var dm = new DownloadManager(client, new HeartbeatScheduler(client), new StubMagTorrentEngine(), new TaskPersistence(Path.Combine(_dir.Path, "t.db")),
+            new TaskSidecarStore(), _dir.Path, new WalletDisplayProjection());
+        var shell = new ShellViewModel(Config("[HomeTabs]\nname:download|text:x|icon:arrow.down.circle\n"), dm, Data());
+        var badges = new List<int>();
+        shell.Tabs[0].PropertyChanged += (_, _) => badges.Add(shell.Tabs[0].BadgeCount);
+
+        var task = (await dm.QueueHttpWithResultAsync(server.Url + "/config/badge.bin", _dir.Path)).TaskRecord;
+        for (var i = 0; i < 100 && task.Status != TaskStatus.Completed; i++) { dm.RefreshLiveProgress(); await Task.Delay(100); }
+
+        Assert.Equal([1, 0], badges);
     }
 
     [Fact]

@@ -27,6 +27,19 @@ public class MagServiceClientTests(ServerFixture server)
     }
 
     [Fact]
+    public async Task SignOut_ClearsTheSessionAndTheMemberRights()
+    {
+        var client = await server.SignedInClientAsync();
+        client.AppData.BookRight = client.AppData.MovieRight = client.AppData.FuncRight = client.AppData.BindDevice = client.AppData.DevelopRight = "1";
+
+        await client.LogoutAccountAsync();
+        client.ClearAccountSession();
+
+        Assert.False(client.AppData.HasUnifiedAccountSession);
+        Assert.Equal("", client.AppData.BookRight + client.AppData.MovieRight + client.AppData.FuncRight + client.AppData.BindDevice + client.AppData.DevelopRight);
+    }
+
+    [Fact]
     public async Task AccountErrors_CarryTheServerCodes()
     {
         var client = await server.SignedInClientAsync("bob");

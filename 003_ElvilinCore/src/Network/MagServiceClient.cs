@@ -66,6 +66,7 @@ public sealed class MagServiceClient
         AppData.RefreshToken = "";
         AppData.AccessTokenExpiresAt = null;
         AppData.RefreshTokenExpiresAt = null;
+        AppData.BookRight = AppData.MovieRight = AppData.FuncRight = AppData.BindDevice = AppData.DevelopRight = "";
         AccountSessionChanged?.Invoke();
     }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
+using System.ComponentModel;
 using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Elvilin.App.Config;
@@ -150,12 +151,20 @@ public sealed class ShellViewModel
         var count = 0;
         foreach (var task in _tasks)
         {
+            // A task's status change recomputes the badge too; at most one handler per task.
+            task.PropertyChanged -= OnTaskPropertyChanged;
+            task.PropertyChanged += OnTaskPropertyChanged;
             // Counts tasks still in progress, paused ones included; seeding, completed and error
             // tasks are left out.
             if (task.Status == "downloading" || task.Status == "fetchingMetadata" || task.Status == "paused")
                 count++;
         }
         _downloadTab.BadgeCount = count;
+    }
+
+    private void OnTaskPropertyChanged(object? sender, PropertyChangedEventArgs e)
+    {
+        if (e.PropertyName == nameof(TorrentTaskRecord.Status)) RecomputeBadge();
     }
 
     /// <summary>
