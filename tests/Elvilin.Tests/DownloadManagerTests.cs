@@ -1,4 +1,5 @@
 using Elvilin.BT;
+using Elvilin.Core.Api;
 using Elvilin.Core.BrowserProxy;
 using Elvilin.Core.Download;
 using Elvilin.Core.Heartbeat;
@@ -38,6 +39,51 @@ public class DownloadManagerTests(ServerFixture server) : IDisposable
             await Task.Delay(100);
         }
         throw new TimeoutException();
+    }
+
+    private async Task<(CreatedTorrent Created, string Content)> CreateTorrentAsync()
+    {
+        var content = Directory.CreateDirectory(Path.Combine(_dir.Path, "publish", "album")).FullName;
+        File.WriteAllBytes(Path.Combine(content, "a.bin"), new byte[70_000]);
+        File.WriteAllText(Path.Combine(content, "b.txt"), "hello");
+        return (await ElvilinTorrentCreator.CreateAsync(content, Path.Combine(_dir.Path, "torrents"), pieceLength: 16384), content);
+    }
+
+    [Fact]
+    public async Task UploadOff_LeavesAFinishedTorrentCompleted_AndANewManagerDoesNotStartIt()
+    {
+        var client = await server.SignedInClientAsync();
+        var dm = NewManager(client, Db, Downloads);
+        var (created, _) = await CreateTorrentAsync();
+        var task = await dm.QueueTorrentFileAsync(created.TorrentPath, created.SeedRoot);
+        Assert.Equal(TaskStatus.Seeding, task.Status);
+
+        await dm.SetUploadModeAsync(UploadMode.Disabled);
+        var restored = NewManager(client, Db, Downloads);
+        await restored.InitializeAsync();
+
+        Assert.Equal(TaskStatus.Completed, task.Status);
+        Assert.Null(dm.GetRuntimeDetails(task.InfoHash));
+        Assert.Equal(TaskStatus.Completed, Assert.Single(restored.Tasks).Status);
+        Assert.Null(restored.GetRuntimeDetails(task.InfoHash));
+    }
+
+    [Fact]
+    public async Task ImportFromANewFolder_KeepsACompletedHttpEntryCompleted_AndTheIndexFollowsThatFolder()
+    {
+        var dm = NewManager(await server.SignedInClientAsync(), Db, Downloads);
+        var folder = Directory.CreateDirectory(Path.Combine(_dir.Path, "moved", ".melmeno")).Parent!.FullName;
+        var url = server.Url + "/config/no-longer-served.bin";
+        File.WriteAllText(Path.Combine(folder, ".melmeno", "tasks.txt"), $"{HttpDownloadSession.MagId(url)}\thttp\tcompleted\t1\tfile.bin\t{url}\t{folder}\n");
+
+        Assert.Equal(1, await dm.ImportFromDownloadDirectoryAsync(folder));
+        await Task.Delay(300);
+        dm.RefreshLiveProgress();
+        await dm.WritePortableTaskSummaryAsync();
+
+        Assert.Equal((TaskStatus.Completed, 1d), (dm.Tasks.Single().Status, dm.Tasks.Single().Progress));
+        Assert.StartsWith("# info_hash", File.ReadAllText(Path.Combine(folder, ".melmeno", "tasks.txt")));
+        Assert.False(Directory.Exists(Path.Combine(Downloads, ".melmeno")));
     }
 
     [Fact]
@@ -98,11 +144,8 @@ public class DownloadManagerTests(ServerFixture server) : IDisposable
     public async Task PublishedTorrent_VerifiesAndSeeds_AChangedByteFailsTheCheck_AndRemoveDeletesItsFiles()
     {
         var dm = NewManager(await server.SignedInClientAsync(), Db, Downloads);
-        var seedRoot = Directory.CreateDirectory(Path.Combine(_dir.Path, "publish")).FullName;
-        var content = Directory.CreateDirectory(Path.Combine(seedRoot, "album")).FullName;
-        File.WriteAllBytes(Path.Combine(content, "a.bin"), new byte[70_000]);
-        File.WriteAllText(Path.Combine(content, "b.txt"), "hello");
-        var created = await ElvilinTorrentCreator.CreateAsync(content, Path.Combine(_dir.Path, "torrents"), pieceLength: 16384);
+        var (created, content) = await CreateTorrentAsync();
+        var seedRoot = created.SeedRoot;
 
         var task = await dm.QueueTorrentFileAsync(created.TorrentPath, created.SeedRoot, "");
         await dm.EnsureSeedingAsync(task.InfoHash);

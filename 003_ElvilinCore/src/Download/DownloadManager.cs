@@ -21,7 +21,7 @@ public sealed class DownloadManager
     private readonly IMagTorrentEngine _engine;
     private readonly TaskPersistence _persistence;
     private readonly TaskSidecarStore _sidecars;
-    private readonly string _downloadDirectory;
+    private string _downloadDirectory;
     private readonly WalletDisplayProjection _wallet;
     private readonly ObservableCollection<TorrentTaskRecord> _tasks = [];
     private readonly Dictionary<string, TorrentTaskRecord> _records = new(StringComparer.OrdinalIgnoreCase);
@@ -29,6 +29,7 @@ public sealed class DownloadManager
     private readonly SemaphoreSlim _queueGate = new(1, 1);
     private readonly object _initGate = new();
     private Task? _initTask;
+    private static readonly AsyncLocal<PortableTaskEntry?> Importing = new();
     private SynchronizationContext? _ui;
     private (string Date, double Earned) _todayEarned = ("", 0);
 
@@ -164,6 +165,8 @@ public sealed class DownloadManager
         {
             if (Find(id) is { } existing) return new QueueTaskResult(existing, true);
             record = await create().ConfigureAwait(false);
+            // An entry imported from a portable index keeps the status and progress it has there.
+            if (Importing.Value is { } entry) (record.Status, record.Progress) = (entry.Status, entry.Progress);
             Track(record);
             await SaveAsync(record).ConfigureAwait(false);
         }
@@ -172,7 +175,7 @@ public sealed class DownloadManager
             _queueGate.Release();
         }
         AppLog.Info("download", $"queued hash={id} type={record.DownloadTypeValue}");
-        await StartSessionAsync(record, verify: true).ConfigureAwait(false);
+        if (ShouldRun(record)) await StartSessionAsync(record, verify: true).ConfigureAwait(false);
         return new QueueTaskResult(record, false);
     }
 
@@ -328,8 +331,12 @@ public sealed class DownloadManager
             await OnUiAsync(() => record.UploadModeValue = mode).ConfigureAwait(false);
             if (SessionOf(record.InfoHash) is { } session)
             {
-                // "disabled" also ends the seeding of finished tasks.
-                if (mode == UploadMode.Disabled && record.Progress >= 1) await StopSessionAsync(record.InfoHash).ConfigureAwait(false);
+                // "disabled" also ends the seeding of finished tasks, which are then completed.
+                if (mode == UploadMode.Disabled && record.Progress >= 1)
+                {
+                    await StopSessionAsync(record.InfoHash).ConfigureAwait(false);
+                    await OnUiAsync(() => record.Status = TaskStatus.Completed).ConfigureAwait(false);
+                }
                 else await session.SetUploadModeAsync(mode).ConfigureAwait(false);
             }
             else if (ShouldRun(record))
@@ -439,13 +446,19 @@ public sealed class DownloadManager
     /// <summary>Writes .melmeno/tasks.txt in the download folder.</summary>
     public Task WritePortableTaskSummaryAsync() => _sidecars.WriteAsync(_downloadDirectory, Snapshot());
 
-    /// <summary>Queues the tasks of a download folder's portable index that aren't tasks yet.</summary>
+    /// <summary>
+    /// Queues the tasks of a download folder's portable index that aren't tasks yet. It is called
+    /// when the download folder changes, so that folder takes the index and the .torrent cache from
+    /// then on.
+    /// </summary>
     public async Task<int> ImportFromDownloadDirectoryAsync(string directory)
     {
+        _downloadDirectory = directory;
         var imported = 0;
         foreach (var entry in await _sidecars.ReadAsync(directory).ConfigureAwait(false))
         {
             if (Find(entry.InfoHash) is not null) continue;
+            Importing.Value = entry;
             var savePath = Directory.Exists(entry.SavePath) ? entry.SavePath : directory;
             var torrent = Path.Combine(TaskSidecarStore.TorrentDirectory(directory), entry.InfoHash + ".torrent");
             try
@@ -466,8 +479,8 @@ public sealed class DownloadManager
     // ---- sessions ----
 
     private static bool ShouldRun(TorrentTaskRecord record)
-        => record.Status is TaskStatus.Downloading or TaskStatus.FetchingMetadata or TaskStatus.Seeding
-           || (record.Status == TaskStatus.Completed && record.DownloadTypeValue == DownloadType.Torrent && record.UploadModeValue != UploadMode.Disabled);
+        => record.Status is TaskStatus.Downloading or TaskStatus.FetchingMetadata
+           || (record.Status is TaskStatus.Seeding or TaskStatus.Completed && record.DownloadTypeValue == DownloadType.Torrent && record.UploadModeValue != UploadMode.Disabled);
 
     private async Task StartSessionAsync(TorrentTaskRecord record, bool verify)
     {
