@@ -60,7 +60,16 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
 		SetStatus(ChatConnectionStatus.Connecting);
 		_runCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
 		_ws = new ClientWebSocket();
-		await _ws.ConnectAsync(_host.WebSocketUrl, ct).ConfigureAwait(false);
+		try
+		{
+			await _ws.ConnectAsync(_host.WebSocketUrl, ct).ConfigureAwait(false);
+		}
+		catch
+		{
+			// A failed connect leaves the client disconnected and clean, so a later connect starts over.
+			await DisconnectAsync(CancellationToken.None).ConfigureAwait(false);
+			throw;
+		}
 		SetStatus(ChatConnectionStatus.Connected);
 		_receiveTask = ReceiveLoopAsync(_runCts.Token);
 		_heartbeatTask = HeartbeatLoopAsync(_runCts.Token);
