@@ -25,7 +25,7 @@ internal static class ChatServer
         public Dictionary<string, (string Mime, byte[] Bytes)> Media { get; } = [];
     }
 
-    public static void Map(WebApplication app)
+    public static void Map(WebApplication app, MagServerHost.State state)
     {
         var chat = new Chat();
         app.Map("/ws", (RequestDelegate)(async context =>
@@ -37,7 +37,7 @@ internal static class ChatServer
             }
             using var socket = await context.WebSockets.AcceptWebSocketAsync();
             chat.Gates[socket] = new SemaphoreSlim(1, 1);
-            await RunAsync(chat, socket, context.RequestAborted);
+            await RunAsync(chat, state, socket, context.RequestAborted);
             chat.Sockets.TryRemove(socket, out _);
             chat.Gates.TryRemove(socket, out _);
         }));
@@ -66,7 +66,7 @@ internal static class ChatServer
         });
     }
 
-    private static async Task RunAsync(Chat chat, WebSocket socket, CancellationToken ct)
+    private static async Task RunAsync(Chat chat, MagServerHost.State state, WebSocket socket, CancellationToken ct)
     {
         var buffer = new byte[64 * 1024];
         string? user = null;
@@ -98,7 +98,9 @@ internal static class ChatServer
             if (cmd == "login")
             {
                 user = MagServerHost.Str(m, "userId");
-                var ok = user.Length > 0 && MagServerHost.Str(m, "password").Length > 0;
+                // A user signs in with the id of a device bound to the account.
+                bool ok;
+                lock (state) ok = state.Accounts.TryGetValue(user, out var account) && account.Devices.Contains(MagServerHost.Str(m, "password"));
                 var session = Convert.ToHexString(RandomNumberGenerator.GetBytes(16)).ToLowerInvariant();
                 Dictionary<string, int> unread;
                 lock (chat)

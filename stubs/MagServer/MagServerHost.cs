@@ -1,6 +1,9 @@
 // STAND-IN for the Elvilin service's server: a plain minimal API with in-memory state that answers
-// every endpoint the client calls, from the requests themselves. Wallets start at 0; only
-// POST /test/credit (on when started with --TestEndpoints true) credits one.
+// every endpoint the client calls, from the requests themselves. Wallets start at 0 and publishing
+// starts off; only the test endpoints (on when started with --TestEndpoints true) credit a wallet
+// or grant the publishing right. Spends are paid to the platform account, and uploaders are paid
+// only out of what accelerating downloaders of the same info hash spent. It also stands in for the
+// proxy server's side: the proxy core checks its ticket here and reports the bytes it moved.
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
@@ -11,6 +14,7 @@ public static class MagServerHost
 {
     private const double BytesPerCoin = 1 << 30;
     private const long FreeProxyBytesPerDay = 100L << 20;
+    private const string Platform = "__platform__";
 
     public static WebApplication Create(string[] args)
     {
@@ -41,6 +45,7 @@ public static class MagServerHost
             {
                 if (!state.Accounts.TryGetValue(Str(b, "user_id"), out var account) || account.Password != Str(b, "password"))
                     return Error(401, "invalid_credentials");
+                if (Str(b, "device_id") is { Length: > 0 } device) account.Devices.Add(device);
                 var code = NewToken();
                 state.Codes[code] = (account.UserId, Str(b, "code_challenge"));
                 return Results.Json(new { authorization_code = code });
@@ -64,14 +69,16 @@ public static class MagServerHost
                     user = grant.UserId;
                 }
                 string access = NewToken(), refresh = NewToken();
-                state.AccessTokens[access] = (user, DateTimeOffset.UtcNow.AddHours(1));
+                state.AccessTokens[access] = (user, DateTimeOffset.UtcNow.AddHours(1), refresh);
                 state.RefreshTokens[refresh] = user;
                 return Results.Json(new { user_id = user, access_token = access, refresh_token = refresh, expires_in = 3600, refresh_expires_in = 30 * 86400 });
             }
         });
         app.MapPost("/api/account/logout", (HttpRequest r) =>
         {
-            lock (state) state.AccessTokens.Remove(BearerToken(r));
+            // Logout ends the session's refresh token too.
+            lock (state)
+                if (state.AccessTokens.Remove(BearerToken(r), out var session)) state.RefreshTokens.Remove(session.Refresh);
             return Results.Json(new { ok = true });
         });
 
@@ -84,25 +91,19 @@ public static class MagServerHost
             wallet_balance_confirmed = a.Balance,
             pending_net = a.PendingNet,
             withdrawable_balance = a.Balance,
-            can_publish_resource = true,
+            can_publish_resource = a.CanPublish,
             today_spent = a.TodaySpent(state.Today)
         })));
         app.MapPost("/api/user/wallet_settle", (HttpRequest r) => WithAccount(state, r, a =>
-        {
-            var edges = a.Pending.Count;
-            foreach (var p in a.Pending)
-            {
-                a.Balance += p.Earned - p.Spent;
-                a.AddTx(state, p.Earned >= p.Spent ? "upload_earn" : "download_spend", a.UserId, a.UserId, Math.Abs(p.Earned - p.Spent), p.InfoHash);
-            }
-            a.Pending.Clear();
-            return Results.Json(new { ok = true, settled_edges = edges, wallet_balance = a.Balance });
-        }));
+            Results.Json(new { ok = true, settled_edges = Settle(state, a), wallet_balance = a.Balance })));
         app.MapPost("/api/user/wallet_transfer", (HttpRequest r, JsonElement b) => WithAccount(state, r, a =>
         {
             var amount = Num(b, "amount");
             if (amount <= 0 || !double.IsFinite(amount)) return Error(400, "bad_amount");
             if (!state.Accounts.TryGetValue(Str(b, "to_user"), out var to) || to == a) return Error(404, "bad_user_id");
+            // Both sides' pending is settled first, then the transfer is made.
+            Settle(state, a);
+            Settle(state, to);
             if (a.Balance < amount) return Error(402, "insufficient_balance");
             a.Balance -= amount;
             to.Balance += amount;
@@ -113,8 +114,8 @@ public static class MagServerHost
         app.MapGet("/api/user/wallet_pending", (HttpRequest r) => WithAccount(state, r, a => Results.Json(new
         {
             ok = true,
-            @out = a.Pending.Where(p => p.Spent > 0).Select(p => PendingJson(p, "out")),
-            @in = a.Pending.Where(p => p.Earned > 0).Select(p => PendingJson(p, "in")),
+            @out = a.Pending.Where(p => p.Spent > 0).Select(PendingJson),
+            @in = a.Pending.Where(p => p.Earned > 0).Select(PendingJson),
             total_spent = a.Pending.Sum(p => p.Spent),
             total_earned = a.Pending.Sum(p => p.Earned),
             net_pending = a.PendingNet
@@ -141,12 +142,25 @@ public static class MagServerHost
             foreach (var item in b.GetProperty("items").EnumerateArray())
             {
                 var hash = Str(item, "info_hash").ToLowerInvariant();
-                var earned = Str(item, "upload_mode") == "paid" ? Num(item, "upload_delta") / BytesPerCoin : 0;
-                var spent = item.TryGetProperty("accelerate", out var acc) && acc.ValueKind == JsonValueKind.True ? Num(item, "download_delta") / BytesPerCoin : 0;
+                if (!state.Pools.TryGetValue(hash, out var pool)) state.Pools[hash] = pool = [];
+                // Acceleration is billed only as far as the balance plus pending covers; what is
+                // spent goes to the info hash's pool that pays its uploaders.
+                var spent = item.TryGetProperty("accelerate", out var acc) && acc.ValueKind == JsonValueKind.True
+                    ? Math.Min(Num(item, "download_delta") / BytesPerCoin, Math.Max(0, a.Balance + a.PendingNet)) : 0;
+                pool[a.UserId] = pool.GetValueOrDefault(a.UserId) + spent;
+                var earned = 0d;
+                var claim = Str(item, "upload_mode") == "paid" ? Num(item, "upload_delta") / BytesPerCoin : 0;
+                foreach (var spender in pool.Keys.Where(u => u != a.UserId).ToList())
+                {
+                    var paid = Math.Min(claim - earned, pool[spender]);
+                    pool[spender] -= paid;
+                    earned += paid;
+                }
                 var totals = a.Resources.TryGetValue(hash, out var t) ? t : (0, 0);
                 totals = (totals.Earned + earned, totals.Spent + spent);
                 a.Resources[hash] = totals;
-                if (earned > 0 || spent > 0) a.Pending.Add(new Pending(state.NextId(), hash, earned, spent, DateTimeOffset.UtcNow));
+                if (earned > 0) a.Pending.Add(new Pending(state.NextId(), hash, earned, 0, DateTimeOffset.UtcNow));
+                if (spent > 0) a.Pending.Add(new Pending(state.NextId(), hash, 0, spent, DateTimeOffset.UtcNow));
                 if (spent > 0) a.Spent[state.Today] = a.TodaySpent(state.Today) + spent;
                 items.Add(new { info_hash = hash, earned = totals.Earned, spent = totals.Spent });
             }
@@ -211,36 +225,63 @@ public static class MagServerHost
         // ---- browser proxy billing ----
         app.MapPost("/api/vpn/ticket", (HttpRequest r) => WithAccount(state, r, a =>
         {
+            if (OutOfProxyQuota(state, a)) return Error(402, "quota_exceeded");
+            var ticket = NewToken();
             var expires = DateTimeOffset.UtcNow.AddMinutes(10);
-            return Results.Json(new { ticket = NewToken(), expires_at = expires, expires_unix = expires.ToUnixTimeSeconds(), refresh_after_seconds = 300 });
+            state.Tickets[ticket] = (a.UserId, expires);
+            return Results.Json(new { ticket, expires_at = expires, expires_unix = expires.ToUnixTimeSeconds(), refresh_after_seconds = 300 });
         }));
         app.MapPost("/api/browser-vpn/session/start", (HttpRequest r) => WithAccount(state, r, a =>
         {
+            if (OutOfProxyQuota(state, a)) return Error(402, "quota_exceeded");
             var session = new ProxySession(NewToken(), a.UserId);
             state.ProxySessions[session.Id] = session;
             return Results.Json(SessionJson(state, session, a));
         }));
         app.MapGet("/api/browser-vpn/session/state", (HttpRequest r, string session_id) => WithAccount(state, r, a =>
-            state.ProxySessions.TryGetValue(session_id, out var s) && s.UserId == a.UserId ? Results.Json(SessionJson(state, s, a)) : Error(404, "session_not_found")));
+            !state.ProxySessions.TryGetValue(session_id, out var s) || s.UserId != a.UserId ? Error(404, "session_not_found")
+            : OutOfProxyQuota(state, a) ? Error(402, "quota_exceeded")
+            : Results.Json(SessionJson(state, s, a))));
         app.MapPost("/api/browser-vpn/session/finish", (HttpRequest r, JsonElement b) => WithAccount(state, r, a =>
         {
             if (!state.ProxySessions.TryGetValue(Str(b, "session_id"), out var s) || s.UserId != a.UserId) return Error(404, "session_not_found");
-            var total = (long)Num(b, "total_download_bytes");
-            if (total > s.TotalBytes)
+            // The bytes the proxy reported past the day's free quota are billed, as far as the
+            // balance covers.
+            state.ProxySessions.Remove(s.Id);
+            var cost = Math.Min(a.Balance, s.PaidBytes / BytesPerCoin);
+            if (cost > 0)
             {
-                // Bytes past the day's free quota are billed at the proxy rate.
-                var usedToday = a.ProxyBytes.TryGetValue(state.Today, out var used) ? used : 0;
-                var paid = Math.Max(0, usedToday + total - s.TotalBytes - Math.Max(FreeProxyBytesPerDay, usedToday));
-                a.ProxyBytes[state.Today] = usedToday + total - s.TotalBytes;
-                var cost = Math.Min(a.Balance, paid / BytesPerCoin);
                 a.Balance -= cost;
                 a.Spent[state.Today] = a.TodaySpent(state.Today) + cost;
-                s.PaidBytes += paid;
-                s.TotalBytes = total;
+                a.AddTx(state, "relay_cost", a.UserId, Platform, cost, "");
             }
-            state.ProxySessions.Remove(s.Id);
             return Results.Json(SessionJson(state, s, a));
         }));
+        // The proxy server's side, which the proxy core (stubs/ProxyCore) calls at its --server
+        // address: is an installed ticket valid, and the bytes moved under a ticket.
+        app.MapGet("/proxy/ticket/{ticket}", (string ticket) =>
+        {
+            lock (state)
+                return state.Tickets.TryGetValue(ticket, out var t) && t.Expires > DateTimeOffset.UtcNow && !OutOfProxyQuota(state, state.Accounts[t.UserId])
+                    ? Results.Json(new { ok = true }) : Error(403, "bad_ticket");
+        });
+        app.MapPost("/proxy/usage", (JsonElement b) =>
+        {
+            lock (state)
+            {
+                if (!state.Tickets.TryGetValue(Str(b, "ticket"), out var t)) return Error(403, "bad_ticket");
+                var a = state.Accounts[t.UserId];
+                var bytes = (long)Num(b, "bytes");
+                var used = a.ProxyBytes.GetValueOrDefault(state.Today);
+                a.ProxyBytes[state.Today] = used + bytes;
+                if (state.ProxySessions.Values.LastOrDefault(x => x.UserId == a.UserId) is { } session)
+                {
+                    session.TotalBytes += bytes;
+                    session.PaidBytes += Math.Max(0, used + bytes - Math.Max(FreeProxyBytesPerDay, used));
+                }
+                return Results.Json(new { ok = true });
+            }
+        });
 
         // ---- test only ----
         if (string.Equals(app.Configuration["TestEndpoints"], "true", StringComparison.OrdinalIgnoreCase))
@@ -254,6 +295,15 @@ public static class MagServerHost
                     return Results.Json(new { ok = true, wallet_balance = a.Balance });
                 }
             });
+            app.MapPost("/test/publish_right", (JsonElement b) =>
+            {
+                lock (state)
+                {
+                    if (!state.Accounts.TryGetValue(Str(b, "user_id"), out var a)) return Error(404, "bad_user_id");
+                    a.CanPublish = true;
+                    return Results.Json(new { ok = true });
+                }
+            });
         }
 
         // ---- remote config files ----
@@ -264,19 +314,79 @@ public static class MagServerHost
                 ? Results.File(path, "text/plain; charset=utf-8")
                 : Results.NotFound();
         });
-        // The service's web pages (home, login, recharge, ...) are not rebuilt: a plain page names
-        // the one asked for; nothing here signs in or takes a payment.
-        app.MapGet("/web/{page}", (string page) => Results.Content(
-            $"<!doctype html><meta charset=utf-8><title>{System.Net.WebUtility.HtmlEncode(page)}</title><p>Stand-in page: {System.Net.WebUtility.HtmlEncode(page)}</p>", "text/html; charset=utf-8"));
-        ChatServer.Map(app);
+        // ---- web pages (the app's WebView; MacConfig.BuildVipUrl adds vipName and deviceId) ----
+        // Sign-in binds the query's device to the account; the answer's title is what the app's
+        // MemberTitleSync reads ([Web] webSuccess: 退出成功 = signed out, 登录成功 = signed in).
+        app.MapGet("/web/login", (string? deviceId) => LoginPage(deviceId ?? "", ""));
+        app.MapPost("/web/login", async (HttpRequest r) =>
+        {
+            var form = await r.ReadFormAsync();
+            string user = form["user"].ToString().Trim(), deviceId = form["deviceId"].ToString();
+            lock (state)
+            {
+                if (!state.Accounts.TryGetValue(user, out var a) || a.Password != form["password"].ToString()) return LoginPage(deviceId, "账号或密码错误");
+                if (deviceId.Length > 0) a.Devices.Add(deviceId);
+            }
+            return Page("登录成功 vipName=" + user, $"<p>{Html(user)} 已登录。</p>");
+        });
+        app.MapGet("/web/vip", (string? deviceId) =>
+        {
+            lock (state)
+            {
+                var a = state.Accounts.Values.FirstOrDefault(x => x.Devices.Contains(deviceId ?? ""));
+                return a is null
+                    ? Page("会员中心", "<p>本设备未登录。</p>")
+                    : Page("会员中心", $"<p>会员：{Html(a.UserId)}，余额 {a.Balance:0.####} 磁力币</p><form method=post action=/web/logout>"
+                        + $"<input type=hidden name=deviceId value=\"{Html(deviceId ?? "")}\"><button>退出登录</button></form>");
+            }
+        });
+        app.MapPost("/web/logout", async (HttpRequest r) =>
+        {
+            var deviceId = (await r.ReadFormAsync())["deviceId"].ToString();
+            lock (state)
+                foreach (var a in state.Accounts.Values) a.Devices.Remove(deviceId);
+            return Page("退出成功", "<p>已退出登录。</p>");
+        });
+        // The search page lists the published resources; each button posts the app bridge's
+        // message: purchaseResource for a paid one, download with the magnet for a free one.
+        app.MapGet("/web/search", () =>
+        {
+            lock (state)
+            {
+                var rows = state.Resources.Values.Where(x => x.Status == "published").OrderByDescending(x => x.Id).Select(x =>
+                {
+                    var title = x.Title.Length > 0 ? x.Title : x.DisplayName;
+                    var magnet = $"magnet:?xt=urn:btih:{x.InfoHash}&dn={Uri.EscapeDataString(title)}";
+                    var paid = x.PricingMode == "paid";
+                    object message = paid ? new { action = "purchaseResource", resourceId = x.Id, title, magnet, infoHash = x.InfoHash } : new { action = "download", url = magnet };
+                    return $"<li>{Html(title)} · {(paid ? $"{x.ResourcePrice:0.####} 磁力币" : "免费")} <button data-m=\"{Html(JsonSerializer.Serialize(message))}\" "
+                        + $"onclick=\"window.webkit.messageHandlers.melmeno.postMessage(JSON.parse(this.dataset.m))\">{(paid ? "购买" : "下载")}</button></li>";
+                });
+                return Page("搜索", $"<ul>{string.Concat(rows)}</ul>");
+            }
+        });
+        // The service's other pages (home, recharge, ...) are not rebuilt: a plain page names the
+        // one asked for; nothing there takes a payment.
+        app.MapGet("/web/{page}", (string page) => Page(page, $"<p>Stand-in page: {Html(page)}</p>"));
+        ChatServer.Map(app, state);
         return app;
     }
+
+    private static IResult Page(string title, string body)
+        => Results.Content($"<!doctype html><meta charset=utf-8><title>{Html(title)}</title>{body}", "text/html; charset=utf-8");
+
+    private static IResult LoginPage(string deviceId, string message) => Page("登录会员",
+        $"<p>{Html(message)}</p><form method=post action=/web/login><input type=hidden name=deviceId value=\"{Html(deviceId)}\">"
+        + "<input name=user placeholder=账号> <input name=password type=password placeholder=密码> <button>登录</button></form>");
+
+    private static string Html(string text) => System.Net.WebUtility.HtmlEncode(text);
 
     private static readonly (string Code, string Label)[] Categories =
         [("video", "影视"), ("music", "音乐"), ("software", "软件"), ("document", "文档"), ("other", "其他")];
 
     private static IResult SaveResource(State state, Account a, long? id, JsonElement b)
     {
+        if (!a.CanPublish) return Error(403, "publish_not_allowed");
         var data = Str(b, "torrent_data");
         if (id is null || !state.Resources.TryGetValue(id.Value, out var res))
         {
@@ -292,6 +402,22 @@ public static class MagServerHost
         if (data.Length > 0) res.Torrent = Convert.FromBase64String(data);
         Fill(res, b);
         return Results.Json(new { resource = ResourceJson(res), created = false });
+    }
+
+    /// <summary>Settles the account's pending: earnings in, spends out as far as the balance covers.</summary>
+    private static int Settle(State state, Account a)
+    {
+        var edges = a.Pending.Count;
+        foreach (var p in a.Pending.OrderByDescending(p => p.Earned))
+        {
+            if (p.Earned > 0) a.AddTx(state, "upload_earn", Platform, a.UserId, p.Earned, p.InfoHash);
+            a.Balance += p.Earned;
+            var spent = Math.Min(p.Spent, a.Balance);
+            if (spent > 0) a.AddTx(state, "download_cost", a.UserId, Platform, spent, p.InfoHash);
+            a.Balance -= spent;
+        }
+        a.Pending.Clear();
+        return edges;
     }
 
     private static void Fill(Resource res, JsonElement b)
@@ -323,9 +449,9 @@ public static class MagServerHost
         wallet_balance = buyer.Balance, idempotent
     };
 
-    private static object PendingJson(Pending p, string direction) => new
+    private static object PendingJson(Pending p) => new
     {
-        id = p.Id, direction, peer = "", info_hash = p.InfoHash, tx_type = direction == "in" ? "upload_earn" : "download_spend",
+        id = p.Id, direction = p.Earned > 0 ? "in" : "out", peer = Platform, info_hash = p.InfoHash, tx_type = p.Earned > 0 ? "upload_earn" : "download_cost",
         downloader_bytes = (long)(p.Spent * BytesPerCoin), uploader_bytes = (long)(p.Earned * BytesPerCoin),
         pending_spent = p.Spent, pending_earned = p.Earned, updated_at = p.At.ToString("u")
     };
@@ -334,8 +460,14 @@ public static class MagServerHost
     {
         session_id = s.Id, raw_download_bytes = s.TotalBytes, total_download_bytes = s.TotalBytes, paid_download_bytes = s.PaidBytes,
         wallet_balance = a.Balance, today_spent = a.TodaySpent(state.Today), quota_date_cn = state.Today,
-        usage_factor = 1.0, bytes_per_mgc = (long)BytesPerCoin, settlement_stage = "magcoin"
+        usage_factor = 1.0, bytes_per_mgc = (long)BytesPerCoin,
+        settlement_stage = a.ProxyBytes.GetValueOrDefault(state.Today) < FreeProxyBytesPerDay ? "free" : "magcoin"
     };
+
+    /// <summary>The day's free proxy quota is used and the wallet can't pay for more (open sessions' bytes included).</summary>
+    private static bool OutOfProxyQuota(State state, Account a)
+        => a.ProxyBytes.GetValueOrDefault(state.Today) >= FreeProxyBytesPerDay
+           && a.Balance + a.PendingNet - state.ProxySessions.Values.Where(s => s.UserId == a.UserId).Sum(s => s.PaidBytes / BytesPerCoin) <= 0;
 
     /// <summary>Runs <paramref name="action"/> under the state lock for the request's account, or answers 401.</summary>
     internal static IResult WithAccount(State state, HttpRequest request, Func<Account, IResult> action)
@@ -365,11 +497,14 @@ public static class MagServerHost
         private long _id;
         public Dictionary<string, Account> Accounts { get; } = [];
         public Dictionary<string, (string UserId, string Challenge)> Codes { get; } = [];
-        public Dictionary<string, (string UserId, DateTimeOffset Expires)> AccessTokens { get; } = [];
+        public Dictionary<string, (string UserId, DateTimeOffset Expires, string Refresh)> AccessTokens { get; } = [];
         public Dictionary<string, string> RefreshTokens { get; } = [];
         public Dictionary<string, Dictionary<string, Peer>> Swarms { get; } = [];
         public Dictionary<long, Resource> Resources { get; } = [];
         public Dictionary<string, ProxySession> ProxySessions { get; } = [];
+        public Dictionary<string, (string UserId, DateTimeOffset Expires)> Tickets { get; } = [];
+        /// <summary>Per info hash, what each accelerating downloader spent that no uploader has been paid yet.</summary>
+        public Dictionary<string, Dictionary<string, double>> Pools { get; } = [];
         public string Today => DateTimeOffset.UtcNow.ToOffset(TimeSpan.FromHours(8)).ToString("yyyy-MM-dd");
         public long NextId() => ++_id;
 
@@ -380,7 +515,8 @@ public static class MagServerHost
                 return AccessTokens.TryGetValue(header[7..], out var t) && t.Expires > DateTimeOffset.UtcNow ? Accounts.GetValueOrDefault(t.UserId) : null;
             if (!header.StartsWith("Basic ", StringComparison.Ordinal)) return null;
             var pair = Encoding.UTF8.GetString(Convert.FromBase64String(header[6..])).Split(':', 2);
-            return pair.Length == 2 && Accounts.TryGetValue(pair[0], out var a) && a.Password == pair[1] ? a : null;
+            // A device bound to the account signs it in with the device id as the password.
+            return pair.Length == 2 && Accounts.TryGetValue(pair[0], out var a) && (a.Password == pair[1] || a.Devices.Contains(pair[1])) ? a : null;
         }
     }
 
@@ -389,6 +525,8 @@ public static class MagServerHost
         public string UserId { get; } = userId;
         public string Password { get; } = password;
         public double Balance { get; set; }
+        public bool CanPublish { get; set; }
+        public HashSet<string> Devices { get; } = [];
         public Dictionary<string, (double Earned, double Spent)> Resources { get; } = [];
         public List<Pending> Pending { get; } = [];
         public List<Tx> Transactions { get; } = [];

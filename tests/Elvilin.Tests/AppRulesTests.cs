@@ -69,7 +69,7 @@ public class AppRulesTests : IDisposable
         var direct = HomeWebViewEnvironmentProvider.Describe("/base", null);
         var proxied = HomeWebViewEnvironmentProvider.Describe("/base", "127.0.0.1:1080");
         Assert.Equal("", direct.Arguments);
-        Assert.Equal("--proxy-server=socks5://127.0.0.1:1080", proxied.Arguments);
+        Assert.Equal("--proxy-server=socks5://127.0.0.1:1080 --proxy-bypass-list=<-loopback>", proxied.Arguments);
         Assert.NotEqual(direct.UserDataFolder, proxied.UserDataFolder);
         Assert.Equal(proxied, HomeWebViewEnvironmentProvider.Describe("/base", "127.0.0.1:1080"));
 

@@ -8,7 +8,8 @@ namespace Elvilin.Tests;
 [Collection("server")]
 public class BrowserProxyTests(ServerFixture server)
 {
-    private static readonly BrowserProxyEndpoint Endpoint = new("127.0.0.1:8443", "localhost", "cHNr", true);
+    /// <summary>The proxy server's address is the server stand-in's, which meters the bytes.</summary>
+    private BrowserProxyEndpoint Endpoint => new(new Uri(server.Url).Authority, "localhost", "cHNr", true);
 
     private static (BrowserProxySessionCoordinator, BrowserDailyUsageCounter, WalletDisplayProjection, BrowserProxyProcessManager) NewCoordinator(MagServiceClient client, string? corePath = null)
     {
@@ -25,25 +26,42 @@ public class BrowserProxyTests(ServerFixture server)
     }
 
     [Fact]
-    public async Task Session_ProxiesARequest_MetersItsBytes_RecoversAKilledCore_AndStopFinishesBilling()
+    public async Task Session_BillsTheBytesPastTheFreeQuotaAtFinish_RecoversAKilledCore_AndAnEmptyWalletIsThenRefused()
     {
         var client = await server.SignedInClientAsync();
-        File.WriteAllText(Path.Combine(server.ConfigDir, "page.html"), new string('x', 50_000));
+        await server.CreditAsync(client.AppData.VipName, 1);
+        const long size = 110L << 20;
+        using (var file = File.Create(Path.Combine(server.ConfigDir, "big.bin"))) file.SetLength(size);
         var (coordinator, usage, wallet, core) = NewCoordinator(client);
 
         var state = await coordinator.StartAsync(Endpoint, 60);
-        using (var http = new HttpClient(new SocketsHttpHandler { Proxy = new WebProxy("socks5://" + state.SocksAddress), UseProxy = true }))
-            Assert.Equal(50_000, (await http.GetStringAsync(server.Url + "/config/page.html")).Length);
-        await Until(() => usage.Snapshot.RawBytes >= 50_000);
+        var proxy = new SocketsHttpHandler { Proxy = new WebProxy("socks5://" + state.SocksAddress), UseProxy = true, PooledConnectionLifetime = TimeSpan.Zero };
+        using (var http = new HttpClient(proxy))
+        {
+            await using (var body = await http.GetStreamAsync(server.Url + "/config/big.bin")) await body.CopyToAsync(Stream.Null);
+            await core.InstallTicketAsync(new BrowserProxyTicket("not-issued", 0, 0));
+            await Assert.ThrowsAsync<HttpRequestException>(() => http.GetStringAsync(server.Url + "/config/big.bin"));
+        }
+        for (var i = 0; i < 150 && coordinator.State.Billing!.RawDownloadBytes < size; i++)
+        {
+            await Task.Delay(100);
+            await coordinator.RefreshStateAsync();
+        }
+        Assert.Equal("magcoin", coordinator.State.Billing!.SettlementStage);
+        Assert.True(usage.Snapshot.RawBytes >= size);
         Assert.True(wallet.Snapshot.PendingDisplaySpend > 0);
-        var sessionId = coordinator.State.Billing!.SessionId;
 
         Process.GetProcessById(core.ProcessId!.Value).Kill();
         await Until(() => coordinator.State is { IsActive: true, IsRecovering: false } s && s.SocksAddress != state.SocksAddress);
-
         await coordinator.StopAsync();
-        Assert.False(coordinator.State.IsActive);
-        Assert.Equal(404, (await client.GetBrowserProxySessionStateAsync(sessionId, default)).Error!.StatusCode);
+
+        // 10 MiB (plus the HTTP headers) past the 100 MiB free quota, at 1 GiB per coin.
+        var balance = (await client.GetUserBalanceAsync()).Value!.WalletBalance;
+        Assert.InRange(1 - balance, 10d / 1024, 10d / 1024 + 1e-5);
+        var other = await server.SignedInClientAsync();
+        Assert.True((await client.WalletTransferAsync(new() { ToUser = other.AppData.VipName, Amount = balance })).IsSuccess);
+        var refused = await Assert.ThrowsAsync<BrowserProxyException>(() => coordinator.StartAsync(Endpoint, 60));
+        Assert.Equal(BrowserProxyFailureKind.QuotaExceeded, refused.Kind);
     }
 
     [Fact]

@@ -21,8 +21,10 @@ public class ChatClientTests(ServerFixture server) : IDisposable
         public int CodeVersion => 4;
     }
 
+    /// <summary>A new account whose device the chat signs in with; another data folder is the same account elsewhere.</summary>
     private async Task<ChatClient> LoggedInAsync(string user, string? dataDir = null)
     {
+        if (dataDir is null) await server.SignedInClientAsync(user, "device-" + user);
         var client = new ChatClient(new Host(user, new Uri(server.Url.Replace("http://", "ws://") + "/ws"), dataDir ?? Path.Combine(_dir.Path, user)));
         await client.ConnectAsync();
         await Until(() => Task.FromResult(client.Status == ChatConnectionStatus.LoggedIn));
@@ -40,6 +42,26 @@ public class ChatClientTests(ServerFixture server) : IDisposable
     }
 
     private static string Unique(string name) => name + Guid.NewGuid().ToString("N")[..6];
+
+    [Fact]
+    public async Task AConnectWhileTheServerIsDown_EndsDisconnected_AndOnceItIsUpALaterConnectLogsIn()
+    {
+        var probe = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        probe.Start();
+        var url = "http://" + probe.LocalEndpoint;
+        probe.Stop();
+        var user = Unique("a");
+        await using var client = new ChatClient(new Host(user, new Uri(url.Replace("http://", "ws://") + "/ws"), Path.Combine(_dir.Path, user)));
+
+        await Assert.ThrowsAnyAsync<Exception>(() => client.ConnectAsync());
+        Assert.Equal(ChatConnectionStatus.Disconnected, client.Status);
+
+        await using var up = MagServer.MagServerHost.Create(["--urls", url]);
+        await up.StartAsync();
+        await server.SignedInClientAsync(user, "device-" + user, url);
+        await client.ConnectAsync();
+        await Until(() => Task.FromResult(client.Status == ChatConnectionStatus.LoggedIn));
+    }
 
     [Fact]
     public async Task TwoClients_ExchangeTextBothWays_AndEachStoresItOnce()

@@ -2,6 +2,7 @@ using System.Text;
 using Elvilin.Core.Api;
 using Elvilin.Core.Download;
 using Elvilin.Core.Heartbeat;
+using Elvilin.Core.Network;
 
 namespace Elvilin.Tests;
 
@@ -92,10 +93,10 @@ public class MagServiceClientTests(ServerFixture server)
         var publisher = await server.SignedInClientAsync();
         var buyer = await server.SignedInClientAsync();
         var torrent = Encoding.ASCII.GetBytes("d4:infod4:name1:aee");
-        var published = await publisher.PublishResourceAsync(new()
-        {
-            InfoHash = new string('a', 40), Title = "T", PricingMode = "paid", ResourcePrice = 3, TorrentData = Convert.ToBase64String(torrent)
-        });
+        UpdatePublishedResourceRequest request = new() { InfoHash = new string('a', 40), Title = "T", PricingMode = "paid", ResourcePrice = 3, TorrentData = Convert.ToBase64String(torrent) };
+        Assert.Equal(403, (await publisher.PublishResourceAsync(request)).Error!.StatusCode);
+        await server.GrantPublishingAsync(publisher.AppData.VipName);
+        var published = await publisher.PublishResourceAsync(request);
         var id = published.Value!.Resource!.Id;
 
         Assert.Equal(402, (await buyer.FetchPublishedResourceTorrentAsync(id)).Error!.StatusCode);
@@ -110,29 +111,35 @@ public class MagServiceClientTests(ServerFixture server)
         Assert.Equal(404, (await publisher.UpdatePublishedResourceAsync(id + 999, new() { Title = "x" })).Error!.StatusCode);
     }
 
-    [Fact]
-    public async Task HeartbeatTick_CommitsEarnedAndSpentToItsSource()
+    private static async Task<HeartbeatBalanceItem> TickAsync(MagServiceClient client, HeartbeatPayload payload)
     {
-        var client = await server.SignedInClientAsync();
-        var hash = new string('b', 40);
-        var session = new StubMagTorrentSession(hash, "", "")
-        {
-            NextDrain = new HeartbeatPayload
-            {
-                EventId = "e1", InfoHash = hash, Status = ResourceStatus.LeechingSeeding, UploadMode = UploadMode.Paid,
-                UploadDelta = 2L << 30, DownloadDelta = 1L << 30, Accelerate = true
-            }
-        };
+        var session = new StubMagTorrentSession(payload.InfoHash, "", "") { NextDrain = payload };
         await using var scheduler = new HeartbeatScheduler(client, TimeSpan.FromHours(1));
         IReadOnlyList<HeartbeatBalanceItem>? committed = null;
         scheduler.BalanceItemsCommitted += (items, _) => { committed = items; return Task.CompletedTask; };
         scheduler.Register(session);
-
         await scheduler.TickOnceAsync();
-
         Assert.Equal(1, session.CommitCount);
-        var item = Assert.Single(committed!);
-        Assert.Equal((2d, 1d), (item.Earned, item.Spent));
-        Assert.Equal(1, (await client.GetUserBalanceAsync()).Value!.PendingNet);
+        return Assert.Single(committed!);
+    }
+
+    [Fact]
+    public async Task Heartbeats_BillAcceleratingAsFarAsTheWalletCovers_PayTheUploaderOnlyThat_AndTheSpendShowsAsAnExpense()
+    {
+        var downloader = await server.SignedInClientAsync();
+        var uploader = await server.SignedInClientAsync();
+        await server.CreditAsync(downloader.AppData.VipName, 1.5);
+        var hash = new string('b', 40);
+
+        var spent = await TickAsync(downloader, new() { EventId = "d1", InfoHash = hash, Status = ResourceStatus.Leeching, UploadMode = UploadMode.Paid, DownloadDelta = 2L << 30, Accelerate = true });
+        var earned = await TickAsync(uploader, new() { EventId = "u1", InfoHash = hash, Status = ResourceStatus.Seeding, UploadMode = UploadMode.Paid, UploadDelta = 4L << 30 });
+        await downloader.WalletSettleAsync();
+
+        Assert.Equal((0d, 1.5), (spent.Earned, spent.Spent));
+        Assert.Equal((1.5, 0d), (earned.Earned, earned.Spent));
+        Assert.Equal(1.5, (await uploader.GetUserBalanceAsync()).Value!.PendingNet);
+        Assert.Equal(0, (await downloader.GetUserBalanceAsync()).Value!.WalletBalance);
+        var cost = (await downloader.WalletTransactionsAsync(page: 1, pageSize: 10))!.Items.Single(t => t.TxType == "download_cost");
+        Assert.Equal(("out", "__platform__", 1.5), (cost.Direction, cost.ToUser, cost.Amount));
     }
 }

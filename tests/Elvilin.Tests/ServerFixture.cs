@@ -24,12 +24,13 @@ public sealed class ServerFixture : IAsyncLifetime
 
     public async Task DisposeAsync() => await _app.DisposeAsync();
 
-    public MagServiceClient NewClient() => new(new AppData { MagserverUrl = Url, VipName = "", Password = "", DeviceId = Guid.NewGuid().ToString("N") });
+    public MagServiceClient NewClient(string? deviceId = null, string? url = null)
+        => new(new AppData { MagserverUrl = url ?? Url, VipName = "", Password = "", DeviceId = deviceId ?? Guid.NewGuid().ToString("N") });
 
-    /// <summary>A new account, registered and signed in.</summary>
-    public async Task<MagServiceClient> SignedInClientAsync(string? userId = null)
+    /// <summary>A new account, registered and signed in (which binds the client's device to it).</summary>
+    public async Task<MagServiceClient> SignedInClientAsync(string? userId = null, string? deviceId = null, string? url = null)
     {
-        var client = NewClient();
+        var client = NewClient(deviceId, url);
         userId ??= "u" + Guid.NewGuid().ToString("N")[..10];
         Assert.True((await client.RegisterAccountAsync(new() { UserId = userId, Password = "secret1", ConfirmPassword = "secret1" })).IsSuccess);
         Assert.True((await client.LoginAccountAsync(userId, "secret1")).IsSuccess);
@@ -40,6 +41,12 @@ public sealed class ServerFixture : IAsyncLifetime
     {
         using var http = new HttpClient();
         (await http.PostAsJsonAsync(Url + "/test/credit", new { user_id = userId, amount })).EnsureSuccessStatusCode();
+    }
+
+    public async Task GrantPublishingAsync(string userId)
+    {
+        using var http = new HttpClient();
+        (await http.PostAsJsonAsync(Url + "/test/publish_right", new { user_id = userId })).EnsureSuccessStatusCode();
     }
 }
 

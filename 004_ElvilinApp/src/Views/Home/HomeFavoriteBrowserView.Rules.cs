@@ -23,12 +23,13 @@ public sealed partial class HomeWebViewEnvironmentProvider
 {
     /// <summary>
     /// One user-data folder per proxy address (so a direct and a proxied browser never share a
-    /// profile), and the browser argument that sends it through the SOCKS5 address.
+    /// profile), and the browser arguments that send it through the SOCKS5 address, loopback
+    /// addresses included (Chromium sends them direct by default).
     /// </summary>
     internal static (string UserDataFolder, string Arguments) Describe(string baseDirectory, string? proxyAddress)
     {
         if (string.IsNullOrWhiteSpace(proxyAddress)) return (Path.Combine(baseDirectory, "home-direct"), "");
         var key = Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(proxyAddress.Trim().ToLowerInvariant())))[..12].ToLowerInvariant();
-        return (Path.Combine(baseDirectory, "home-proxy-" + key), $"--proxy-server=socks5://{proxyAddress.Trim()}");
+        return (Path.Combine(baseDirectory, "home-proxy-" + key), $"--proxy-server=socks5://{proxyAddress.Trim()} --proxy-bypass-list=<-loopback>");
     }
 }
