@@ -376,6 +376,12 @@ public sealed class DownloadManager
             snapshot.DownloadRateBytesPerSec, snapshot.UploadRateBytesPerSec, snapshot.ConnectedPeers);
         record.CheckState = snapshot.IsVerifyingExistingData ? TaskCheckState.Checking : TaskCheckState.None;
         record.Status = snapshot.Status;
+        // With upload off, a finished torrent is completed, not seeding, and its session stops.
+        if (snapshot.Status == TaskStatus.Seeding && record.UploadModeValue == UploadMode.Disabled)
+        {
+            record.Status = TaskStatus.Completed;
+            _ = StopSessionAsync(record.InfoHash);
+        }
         if (SessionOf(record.InfoHash) is HttpDownloadSession { Error: { } error }) record.Notes = error;
         if (!wasDone && (snapshot.Progress >= 1 || snapshot.Status is TaskStatus.Completed or TaskStatus.Seeding))
         {
