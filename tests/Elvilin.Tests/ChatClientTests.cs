@@ -1,4 +1,6 @@
+using System.Text.Json;
 using Elvilin.Chat.Core.Contracts;
+using Elvilin.Chat.Core.Protocol;
 using Elvilin.Chat.Core.Services;
 
 namespace Elvilin.Tests;
@@ -55,12 +57,26 @@ public class ChatClientTests(ServerFixture server) : IDisposable
 
         await Assert.ThrowsAnyAsync<Exception>(() => client.ConnectAsync());
         Assert.Equal(ChatConnectionStatus.Disconnected, client.Status);
+        await Assert.ThrowsAnyAsync<Exception>(() => client.SendGroupTextAsync("grp", "hello"));
+        Assert.Equal(ChatSendState.Failed, Assert.Single(await client.LoadLocalHistoryAsync("grp")).SendState);
 
         await using var up = MagServer.MagServerHost.Create(["--urls", url]);
         await up.StartAsync();
         await server.SignedInClientAsync(user, "device-" + user, url);
         await client.ConnectAsync();
         await Until(() => Task.FromResult(client.Status == ChatConnectionStatus.LoggedIn));
+    }
+
+    [Fact]
+    public void WithASessionKey_DirectTextReadsBackFromItsCipher_AndTextThatIsNotItsCipherIsDropped()
+    {
+        var codec = new ChatProtocolCodec(new Host("me", new Uri("ws://127.0.0.1/ws"), _dir.Path), new ChatCrypto());
+        codec.ApplyLoginResponse(JsonDocument.Parse("{\"sessionKey\":\"" + string.Concat(Enumerable.Repeat("0f", 32)) + "\"}").RootElement);
+        ChatMessage? Received(string? text) => codec.DecodeNewChat(codec.Decode(JsonSerializer.Serialize(new { cmd = "chat", from = "peer", to = "me", text, time = 1 }))!.Json);
+
+        var cipher = JsonDocument.Parse(codec.BuildSendChat("peer", "hello")).RootElement.GetProperty("text").GetString();
+        Assert.Equal("hello", Received(cipher)!.Text);
+        Assert.Null(Received("hello"));
     }
 
     [Fact]

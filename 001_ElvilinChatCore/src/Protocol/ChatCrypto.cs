@@ -39,7 +39,8 @@ public sealed class ChatCrypto
 		return Convert.ToBase64String(packed);
 	}
 
-	public string DecryptOrPlain(string encoded)
+	/// <summary>Plain text without a session key; with one, null for text that isn't its cipher.</summary>
+	public string? DecryptOrPlain(string encoded)
 	{
 		if (_sessionKey is null || string.IsNullOrEmpty(encoded))
 		{
@@ -51,7 +52,7 @@ public sealed class ChatCrypto
 			var packed = Convert.FromBase64String(encoded);
 			if (packed.Length < 12 + 16)
 			{
-				return encoded;
+				return null;
 			}
 
 			var nonce = packed.AsSpan(0, 12);
@@ -64,11 +65,11 @@ public sealed class ChatCrypto
 		}
 		catch (FormatException)
 		{
-			return encoded;
+			return null;
 		}
 		catch (CryptographicException)
 		{
-			return encoded;
+			return null;
 		}
 	}
 }

@@ -100,6 +100,7 @@ public sealed class ChatProtocolCodec(IChatHostContext host, ChatCrypto crypto)
         string from = Str(m, "from"), to = Str(m, "to");
         if (from.Length == 0 || (groupId is null && to.Length == 0) || groupId is { Length: 0 }) return null;
         var text = groupId is null ? crypto.DecryptOrPlain(Str(m, "text")) : Str(m, "text");
+        if (text is null) return null;
         var time = m.TryGetProperty("time", out var t) && t.ValueKind == JsonValueKind.Number && t.TryGetInt64(out var seconds) ? seconds : DateTimeOffset.UtcNow.ToUnixTimeSeconds();
         var conversation = groupId ?? (string.Equals(from, host.CurrentUserId, StringComparison.OrdinalIgnoreCase) ? to : from);
         var mediaUrl = Str(m, "mediaUrl");

@@ -56,6 +56,12 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
 			}
 			await DisconnectAsync(ct).ConfigureAwait(false);
 		}
+		else if (_ws is not null)
+		{
+			// The last socket was closed by the server or its login failed: end it and its loops first.
+			await DisconnectAsync(ct).ConfigureAwait(false);
+		}
+		_runCts?.Dispose();
 		_connectionUserId = requestedUserId;
 		SetStatus(ChatConnectionStatus.Connecting);
 		_runCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -78,7 +84,6 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
 
 	public async Task DisconnectAsync(CancellationToken ct = default)
 	{
-		_runCts?.Cancel();
 		var ws = _ws;
 		if (ws is { State: WebSocketState.Open })
 		{
@@ -92,6 +97,8 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
 			}
 		}
 
+		// Cancelling a pending receive aborts the socket, so the loops are stopped after the logout and close.
+		_runCts?.Cancel();
 		_ws?.Dispose();
 		_ws = null;
 		_connectionUserId = "";
@@ -187,9 +194,9 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
 		await _repository.UpsertMessageAsync(message, false, ct).ConfigureAwait(false);
 		MessageReceived?.Invoke(this, message);
 
-		await EnsureLoggedInAsync(ct).ConfigureAwait(false);
 		try
 		{
+			await EnsureLoggedInAsync(ct).ConfigureAwait(false);
 			await SendRawAsync(ChatProtocolCodec.BuildSendGroupMsg(groupId, text, level), ct).ConfigureAwait(false);
 			await _repository.UpdateSendStateAsync(localId, ChatSendState.Sent, ct).ConfigureAwait(false);
 			ConversationsChanged?.Invoke(this, EventArgs.Empty);
