@@ -22,5 +22,7 @@ public class TorrentCreatorTests
         Assert.Contains("xt=urn:btih:" + created.Metadata.InfoHash, created.MagnetUri);
         Assert.Equal(dir.Path, created.SeedRoot.TrimEnd(Path.DirectorySeparatorChar));
         Assert.True(File.Exists(created.TorrentPath));
+        var again = await ElvilinTorrentCreator.CreateAsync(folder + Path.DirectorySeparatorChar, Path.Combine(dir.Path, "out2"));
+        Assert.Equal((created.Metadata.InfoHash, created.SeedRoot), (again.Metadata.InfoHash, again.SeedRoot));
     }
 }

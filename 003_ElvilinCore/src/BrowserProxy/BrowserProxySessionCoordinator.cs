@@ -280,8 +280,9 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
     {
         // Cancel the run token before waiting for the lifecycle lock. A RecoverProcessAsync that
         // holds the lock is then cut short in its retry delays and returns early. Without this,
-        // Stop would wait for the whole 1, 2, 5 second retry sequence.
-        _runCts?.Cancel();
+        // Stop would wait for the whole 1, 2, 5 second retry sequence. A source that an
+        // overlapping stop has already disposed was cancelled by it.
+        try { _runCts?.Cancel(); } catch (ObjectDisposedException) { }
         await _lifecycle.WaitAsync(ct).ConfigureAwait(false);
         try { await StopCoreAsync(ct).ConfigureAwait(false); }
         finally { _lifecycle.Release(); }
@@ -342,11 +343,12 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
             var bex = ex as BrowserProxyException
                 ?? new BrowserProxyException(0, ex.Message, ex, BrowserProxyStage.StateRefresh, "/api/browser-vpn/session/state");
             LogStage(bex.Stage, bex.ApiPath, bex.StatusCode, bex.Kind);
-            State = State with
-            {
-                Error = bex.Message,
-                FailureKind = bex.Kind
-            };
+            lock (_meteringGate)
+                State = State with
+                {
+                    Error = bex.Message,
+                    FailureKind = bex.Kind
+                };
             StateChanged?.Invoke(State);
         }
     }
@@ -377,11 +379,12 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
             var bex = ex as BrowserProxyException
                 ?? new BrowserProxyException(0, ex.Message, ex, BrowserProxyStage.TicketRefresh, "/api/vpn/ticket");
             LogStage(BrowserProxyStage.TicketRefresh, "/api/vpn/ticket", bex.StatusCode, bex.Kind);
-            State = State with
-            {
-                Error = "代理票据续期失败：" + bex.Message,
-                FailureKind = bex.Kind
-            };
+            lock (_meteringGate)
+                State = State with
+                {
+                    Error = "代理票据续期失败：" + bex.Message,
+                    FailureKind = bex.Kind
+                };
             StateChanged?.Invoke(State);
         }
     }
@@ -396,6 +399,7 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
         var raw = EffectiveRawBytes(snapshot);
         long locallyMetered;
         double locallyProjectedPaid;
+        double factor;
         lock (_meteringGate)
         {
             // Both server totals only ever rise. An older snapshot that arrives late cannot lower
@@ -403,6 +407,7 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
             _lastRawBytes = Math.Max(_lastRawBytes, raw);
             _lastPaidBytes = Math.Max(_lastPaidBytes, snapshot.PaidDownloadBytes);
             UpdateMeteringConfig(snapshot);
+            factor = _latestUsageFactor;
             // The effective raw total is the larger of the server figure and the local
             // reconstruction. Whichever source is ahead wins, and a lagging server snapshot cannot
             // roll the display back.
@@ -416,7 +421,7 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
             locallyProjectedPaid = Math.Max(0, effectivePaid - _lastProjectedPaidBytes);
             _lastProjectedPaidBytes = Math.Max(_lastProjectedPaidBytes, effectivePaid);
         }
-        _dailyUsage.Add(locallyMetered, snapshot.UsageFactor);
+        _dailyUsage.Add(locallyMetered, factor);
         var session = _sessionId;
         // Estimated spend needs an open session and a positive rate. The authoritative balance
         // below is applied in every case.
@@ -430,12 +435,13 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
             snapshot.WalletBalance,
             snapshot.TodaySpent,
             snapshot.QuotaDateCn);
-        State = State with
-        {
-            Billing = snapshot,
-            Error = null,
-            FailureKind = BrowserProxyFailureKind.None
-        };
+        // A poll changes only the billing, so the error of a failed recovery or ticket renewal
+        // stays shown. State changes from the loops and recovery are made under the gate.
+        lock (_meteringGate)
+            State = State with
+            {
+                Billing = snapshot
+            };
         StateChanged?.Invoke(State);
     }
 
@@ -480,14 +486,15 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
             _ticketCts?.Dispose();
             _ticketCts = null;
 
-            State = State with
-            {
-                IsActive = false,
-                SocksAddress = null,
-                Error = exit.Message,
-                FailureKind = exit.Kind,
-                IsRecovering = true
-            };
+            lock (_meteringGate)
+                State = State with
+                {
+                    IsActive = false,
+                    SocksAddress = null,
+                    Error = exit.Message,
+                    FailureKind = exit.Kind,
+                    IsRecovering = true
+                };
             StateChanged?.Invoke(State);
             LogStage(BrowserProxyStage.CoreReconnect, "", 0, exit.Kind);
 
@@ -501,14 +508,15 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
                     await Task.Delay(TimeSpan.FromSeconds(delay), runToken).ConfigureAwait(false);
                     var ticket = await _tickets.GetAsync(true, runToken).ConfigureAwait(false);
                     var socks = await _process.StartAsync(endpoint, ticket, runToken).ConfigureAwait(false);
-                    State = State with
-                    {
-                        IsActive = true,
-                        SocksAddress = socks,
-                        Error = null,
-                        FailureKind = BrowserProxyFailureKind.None,
-                        IsRecovering = false
-                    };
+                    lock (_meteringGate)
+                        State = State with
+                        {
+                            IsActive = true,
+                            SocksAddress = socks,
+                            Error = null,
+                            FailureKind = BrowserProxyFailureKind.None,
+                            IsRecovering = false
+                        };
                     StateChanged?.Invoke(State);
                     LogStage(BrowserProxyStage.CoreReconnect, "/api/vpn/ticket", 200, BrowserProxyFailureKind.None);
                     var ticketCts = CancellationTokenSource.CreateLinkedTokenSource(runToken);
@@ -532,12 +540,13 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
             // If every attempt failed, the failure kind comes from the last error. The state stays
             // inactive.
             var kind = BrowserProxyFailureClassifier.Classify(0, lastError, lastError?.Message);
-            State = State with
-            {
-                Error = "代理线路自动恢复失败。",
-                FailureKind = kind,
-                IsRecovering = false
-            };
+            lock (_meteringGate)
+                State = State with
+                {
+                    Error = "代理线路自动恢复失败。",
+                    FailureKind = kind,
+                    IsRecovering = false
+                };
             StateChanged?.Invoke(State);
             LogStage(BrowserProxyStage.CoreReconnect, "/api/vpn/ticket", 0, kind);
         }

@@ -22,6 +22,7 @@ public sealed class HeartbeatScheduler : IAsyncDisposable
     private CancellationTokenSource? _cts;
     private Task? _loopTask;
     private readonly SemaphoreSlim _tickGate = new(1, 1);
+    private readonly object _startLock = new();
 
     public HeartbeatScheduler(
         MagServiceClient client,
@@ -68,16 +69,20 @@ public sealed class HeartbeatScheduler : IAsyncDisposable
 
     public void Start()
     {
-        if (_loopTask is { IsCompleted: false }) return; // already running
-        if (_loopTask is { IsCompleted: true })
-            AppLog.Warn("heartbeat", "background loop was completed; restarting");
-        // Cancels the previous token before replacing it, so a stale loop cannot keep ticking
-        // alongside the new one.
-        _cts?.Cancel();
-        _cts?.Dispose();
-        _cts = new CancellationTokenSource();
-        _loopTask = RunLoopAsync(_cts.Token);
-        AppLog.Info("heartbeat", $"started interval={_interval.TotalSeconds:0}s");
+        // Registers from several threads start one loop between them.
+        lock (_startLock)
+        {
+            if (_loopTask is { IsCompleted: false }) return; // already running
+            if (_loopTask is { IsCompleted: true })
+                AppLog.Warn("heartbeat", "background loop was completed; restarting");
+            // Cancels the previous token before replacing it, so a stale loop cannot keep ticking
+            // alongside the new one.
+            _cts?.Cancel();
+            _cts?.Dispose();
+            _cts = new CancellationTokenSource();
+            _loopTask = RunLoopAsync(_cts.Token);
+            AppLog.Info("heartbeat", $"started interval={_interval.TotalSeconds:0}s");
+        }
     }
 
     public async ValueTask DisposeAsync()

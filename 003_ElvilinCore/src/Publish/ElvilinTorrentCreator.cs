@@ -39,7 +39,7 @@ public static class ElvilinTorrentCreator
             throw new ArgumentOutOfRangeException(nameof(pieceLength));
         }
 
-        var fullSource = Path.GetFullPath(sourcePath);
+        var fullSource = Path.TrimEndingDirectorySeparator(Path.GetFullPath(sourcePath));
         var isDirectory = Directory.Exists(fullSource);
         if (!isDirectory && !File.Exists(fullSource))
         {

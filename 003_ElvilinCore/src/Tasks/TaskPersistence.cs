@@ -11,6 +11,7 @@ public sealed class TaskPersistence
 {
     private readonly string _connectionString;
     private bool _initialized;
+    private readonly SemaphoreSlim _initGate = new(1, 1);
 
     public TaskPersistence(string? dbPath = null)
     {
@@ -75,46 +76,55 @@ ALTER TABLE tasks ADD COLUMN currency_spent_confirmed REAL NOT NULL DEFAULT 0;",
 
     public async Task InitializeAsync(CancellationToken ct = default)
     {
-        // The flag is only set after every migration commits. Concurrent first calls can both run
-        // the loop, since nothing here serialises them.
+        // The flag is only set after every migration commits. Concurrent first calls wait for
+        // each other here, and a later one finds the schema already migrated.
         if (_initialized) return;
-        await using var conn = new SqliteConnection(_connectionString);
-        await conn.OpenAsync(ct).ConfigureAwait(false);
-        // WAL mode is stored in the database file, so setting it once here also covers connections
-        // opened later.
-        await ExecAsync(conn, "PRAGMA journal_mode=WAL;", ct).ConfigureAwait(false);
-        // SQLite enforces foreign keys per connection, not per file. Every connection that relies
-        // on the task_files cascade must set this again itself.
-        await ExecAsync(conn, "PRAGMA foreign_keys=ON;", ct).ConfigureAwait(false);
-
-        var dbVersion = await ScalarLongAsync(conn, "PRAGMA user_version;", ct).ConfigureAwait(false);
-        var toApply = (int)dbVersion;
-
-        // Each pass applies the migration at index user_version, so a database at version 2 runs
-        // only entries 2 and 3. A database newer than this array (user_version above its length)
-        // skips the loop and is used as is.
-        while (toApply < Migrations.Length)
+        await _initGate.WaitAsync(ct).ConfigureAwait(false);
+        try
         {
-            var tx = (SqliteTransaction)await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
-            try
-            {
-                await ExecAsync(conn, Migrations[toApply], ct, tx).ConfigureAwait(false);
-                // The version bump shares the transaction with its migration, so a failed step
-                // leaves both the schema and user_version unchanged and the same step runs again
-                // next start.
-                await ExecAsync(conn, $"PRAGMA user_version = {toApply + 1};", ct, tx).ConfigureAwait(false);
-                await tx.CommitAsync(ct).ConfigureAwait(false);
-            }
-            finally
-            {
-                // Disposing without a commit rolls the transaction back, so an exception from a
-                // migration undoes that step and propagates out before _initialized is set.
-                await tx.DisposeAsync();
-            }
-            toApply++;
-        }
+            if (_initialized) return;
+            await using var conn = new SqliteConnection(_connectionString);
+            await conn.OpenAsync(ct).ConfigureAwait(false);
+            // WAL mode is stored in the database file, so setting it once here also covers connections
+            // opened later.
+            await ExecAsync(conn, "PRAGMA journal_mode=WAL;", ct).ConfigureAwait(false);
+            // SQLite enforces foreign keys per connection, not per file. Every connection that relies
+            // on the task_files cascade must set this again itself.
+            await ExecAsync(conn, "PRAGMA foreign_keys=ON;", ct).ConfigureAwait(false);
 
-        _initialized = true;
+            var dbVersion = await ScalarLongAsync(conn, "PRAGMA user_version;", ct).ConfigureAwait(false);
+            var toApply = (int)dbVersion;
+
+            // Each pass applies the migration at index user_version, so a database at version 2 runs
+            // only entries 2 and 3. A database newer than this array (user_version above its length)
+            // skips the loop and is used as is.
+            while (toApply < Migrations.Length)
+            {
+                var tx = (SqliteTransaction)await conn.BeginTransactionAsync(ct).ConfigureAwait(false);
+                try
+                {
+                    await ExecAsync(conn, Migrations[toApply], ct, tx).ConfigureAwait(false);
+                    // The version bump shares the transaction with its migration, so a failed step
+                    // leaves both the schema and user_version unchanged and the same step runs again
+                    // next start.
+                    await ExecAsync(conn, $"PRAGMA user_version = {toApply + 1};", ct, tx).ConfigureAwait(false);
+                    await tx.CommitAsync(ct).ConfigureAwait(false);
+                }
+                finally
+                {
+                    // Disposing without a commit rolls the transaction back, so an exception from a
+                    // migration undoes that step and propagates out before _initialized is set.
+                    await tx.DisposeAsync();
+                }
+                toApply++;
+            }
+
+            _initialized = true;
+        }
+        finally
+        {
+            _initGate.Release();
+        }
     }
 
     public async Task SaveTaskAsync(TorrentTaskRecord task, CancellationToken ct = default)

@@ -61,7 +61,15 @@ public sealed record TorrentTaskRecord : INotifyPropertyChanged
     public double Progress
     {
         get => _progress;
-        set => SetField(ref _progress, value);
+        set
+        {
+            if (SetField(ref _progress, value))
+            {
+                // Progress decides whether a paused task can upload part of its data.
+                OnPropertyChanged(nameof(UploadActivityText));
+                OnPropertyChanged(nameof(UploadActivityColorKey));
+            }
+        }
     }
     public string Category { get; init; } = string.Empty;
     public string Notes
