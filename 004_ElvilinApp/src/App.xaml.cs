@@ -54,7 +54,9 @@ public partial class App : Application
         // Heartbeat and restore depend on synced configuration; if this task never completes,
         // neither ever starts.
         await mainWindow.InitialConfigReady;
-        Services.GetRequiredService<HeartbeatScheduler>().Start();
+        // Fire-and-forget caller: a heartbeat that fails to start is logged, and the restore still runs.
+        try { Services.GetRequiredService<HeartbeatScheduler>().Start(); }
+        catch (Exception ex) { AppLog.Error("app", "heartbeat start failed", ex); }
         await RestoreDownloadsAsync();
         AppLog.Info("app", "runtime services started after initial config sync");
         foreach (var uri in launchUris) QueueActivation(ParseUri(uri));

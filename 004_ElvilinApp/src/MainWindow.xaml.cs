@@ -472,8 +472,16 @@ public sealed partial class MainWindow : Window
             clickArgs.Cancel = true;
             dialog.Content = "任务索引还在保存中，请稍等片刻后再点“退出”。";
         };
-        var result = await dialog.ShowAsync();
-        _closeDialogOpen = false;
+        ContentDialogResult result;
+        try
+        {
+            // ShowAsync throws while another dialog is open; the flag is cleared either way.
+            result = await dialog.ShowAsync();
+        }
+        finally
+        {
+            _closeDialogOpen = false;
+        }
         if (result != ContentDialogResult.Primary)
         {
             return;

@@ -71,15 +71,16 @@ public class AppLogicTests(ServerFixture server) : IDisposable
     }
 
     [Fact]
-    public void UpdateService_PromptsForANewerVersionWithAPositiveType_NotForTheSameOrTypeZero()
+    public void UpdateService_PromptsForANewerVersionWithAPositiveType_NotForTheSameOrTypeZero_UnlessAsked()
     {
         Assert.Equal((true, 2, false), Decide(5, 2));
         Assert.Equal((false, 0, true), Decide(4, 0));
         Assert.Equal((false, 0, false), Decide(5, 0));
+        Assert.Equal((true, 0, false), Decide(5, 0, manual: true));
 
-        (bool, int, bool) Decide(int version, int type)
+        (bool, int, bool) Decide(int version, int type, bool manual = false)
         {
-            var d = new UpdateService(Config($"[Update]\nNewVer={version}\nType={type}\n", "[Update]\n")).Check();
+            var d = new UpdateService(Config($"[Update]\nNewVer={version}\nType={type}\n", "[Update]\n")).Check(manual);
             return (d.ShouldPrompt, d.Type, d.IsLatest);
         }
     }

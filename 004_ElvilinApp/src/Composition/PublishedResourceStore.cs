@@ -93,8 +93,9 @@ internal static class PublishedResourceStore
     }
 
     /// <summary>
-    /// Missing, blank or unreadable paths and bad JSON all give an empty list, so a corrupt index
-    /// is overwritten on the next write.
+    /// Missing or blank paths and bad JSON give an empty list, so a corrupt index is overwritten on
+    /// the next write. A file that can't be read throws, so a write never replaces the records it
+    /// couldn't read.
     /// </summary>
     private static IReadOnlyList<PublishedResourceLocalRecord> ReadList(string? path)
     {
@@ -106,7 +107,7 @@ internal static class PublishedResourceStore
             string raw = File.ReadAllText(path);
             return JsonSerializer.Deserialize<List<PublishedResourceLocalRecord>>(raw) ?? new List<PublishedResourceLocalRecord>();
         }
-        catch
+        catch (JsonException)
         {
             return Array.Empty<PublishedResourceLocalRecord>();
         }

@@ -29,8 +29,8 @@ public sealed class UpdateService
         var newVersion = _config.GetInt("Update", "NewVer", localVersion);
         var type = _config.GetInt("Update", "Type", 0);
 
-        // A prompt needs both a newer version and a positive Type; Type 0 or less means no unasked
-        // prompt.
+        // An unasked prompt needs both a newer version and a positive Type; Type 0 or less means no
+        // unasked prompt. A manual check always answers.
         var shouldPrompt = localVersion < newVersion && type > 0;
         var isLatest = localVersion >= newVersion;
 
@@ -38,7 +38,7 @@ public sealed class UpdateService
         var text = _config.Get("Update", "Text", "");
         if (string.IsNullOrWhiteSpace(text))
         {
-            text = shouldPrompt
+            text = !isLatest
                 ? $"发现新版本 {newVersion}，当前版本 {localVersion}。"
                 : "当前已是最新版本。";
         }
@@ -51,7 +51,7 @@ public sealed class UpdateService
             url = _config.GetUrl("siteUrl", "");
 
         return new UpdateDecision(
-            ShouldPrompt: shouldPrompt || (manual && isLatest),
+            ShouldPrompt: shouldPrompt || manual,
             Type: type,
             NewVersion: newVersion,
             Title: title,

@@ -344,9 +344,9 @@ public sealed partial class AboutPage : UserControl
         catch (Exception ex)
         {
             AppLog.Error("账号退出", "清空并保存本地账号失败", ex);
-            // Rethrown after logging; the callers are dispatcher lambdas, so the flags stay unset
-            // and a later title or navigation event can try again.
-            throw;
+            // Not rethrown: the callers are async dispatcher lambdas, where it would go unhandled.
+            // The flags stay unset and the account stays signed in, so a later title or navigation
+            // event can try again.
         }
         finally
         {

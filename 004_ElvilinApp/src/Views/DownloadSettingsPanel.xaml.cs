@@ -225,8 +225,9 @@ public sealed partial class DownloadSettingsPanel : UserControl
             DownloadPathText.Text,
             previous.PublishResourceRootDirectory,
             uploadMode,
-            (int)Math.Round(MaxConnectionsBox.Value),
-            (int)Math.Round(ListeningPortBox.Value),
+            // A cleared number box reads NaN; the stored value is kept then.
+            double.IsNaN(MaxConnectionsBox.Value) ? previous.MaxConnections : (int)Math.Round(MaxConnectionsBox.Value),
+            double.IsNaN(ListeningPortBox.Value) ? previous.ListeningPort : (int)Math.Round(ListeningPortBox.Value),
             (DownloadLimitBox.SelectedItem as SpeedItem)?.BytesPerSecond ?? 0,
             (UploadLimitBox.SelectedItem as SpeedItem)?.BytesPerSecond ?? 0,
             EnableDhtSwitch.IsOn,
@@ -235,8 +236,8 @@ public sealed partial class DownloadSettingsPanel : UserControl
         _appData.UploadMode = settings.UploadMode;
 
         int imported = 0;
-        // Runtime failures are swallowed, so the settings stay saved and the status still reports
-        // success, with imported left at 0.
+        string? applyError = null;
+        // A runtime failure leaves the settings saved, and the status says they weren't applied.
         try
         {
             var downloads = App.Services.GetRequiredService<DownloadManager>();
@@ -251,12 +252,15 @@ public sealed partial class DownloadSettingsPanel : UserControl
                 imported = await downloads.ImportFromDownloadDirectoryAsync(settings.DownloadDirectory);
             }
         }
-        catch
+        catch (Exception ex)
         {
+            applyError = ex.Message;
         }
 
         RenderUploadModeHelp(settings.UploadMode);
-        StatusText.Text = imported > 0
+        StatusText.Text = applyError is not null
+            ? $"已保存，但未能应用到下载任务：{applyError}"
+            : imported > 0
             ? $"已保存并导入 {imported} 个下载任务。当前上传模式：{(UploadModeBox.SelectedItem as UploadModeItem)?.Text ?? settings.UploadMode}"
             : $"已保存。当前上传模式：{(UploadModeBox.SelectedItem as UploadModeItem)?.Text ?? settings.UploadMode}";
     }

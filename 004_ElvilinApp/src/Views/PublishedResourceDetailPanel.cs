@@ -409,9 +409,11 @@ public sealed class PublishedResourceDetailPanel : UserControl
         // Raised before the view is rebuilt, so listeners see the new resource even if rebuilding
         // fails.
         ResourceChanged?.Invoke(this, resource);
-        // The whole view is rebuilt from the new _resource. Setting Content to null first detaches
-        // the old tree. The rebuilt rows are new TextBlocks, so earnings and the category label
-        // are fetched again into them below.
+        // The whole view is rebuilt from the new _resource. The old tree is emptied first, since
+        // the shared status and action controls can have only one parent, and then detached. The
+        // rebuilt rows are new TextBlocks, so earnings and the category label are fetched again
+        // into them below.
+        ((Content as ScrollViewer)?.Content as Panel)?.Children.Clear();
         Content = null;
         Content = BuildContent();
         // Fire-and-forget: ApplyResource stays synchronous, and any exception in these loads is

@@ -99,6 +99,8 @@ public sealed partial class WalletDialogPanel : UserControl
                 return;
             }
             StatusText.Text = $"已结算 {result.SettledEdges} 条 pending，余额 {Coin(result.WalletBalance)}";
+            // The reload returns at once while this operation still holds the busy flag.
+            SetBusy(false);
             await ReloadAsync();
         }
         finally
@@ -182,6 +184,7 @@ public sealed partial class WalletDialogPanel : UserControl
             // If the response carries no body, the status shows a balance of 0. The reload that
             // follows shows the real figure.
             StatusText.Text = $"转账成功，余额 {Coin(resp.Value?.WalletBalance ?? 0)}";
+            SetBusy(false);
             await ReloadAsync();
         }
         finally

@@ -89,6 +89,14 @@ public sealed partial class WebTabPage : UserControl
                 "  window.chrome.webview.hostObjects.melmeno = { notify: function (j) { send(j); } };\n" +
                 "})();");
 
+            // A reattach without preserved state loads again: the handlers are taken off first, so
+            // each is attached once.
+            Web.CoreWebView2.WebMessageReceived -= OnWebMessage;
+            Web.CoreWebView2.NavigationStarting -= OnNavigationStarting;
+            Web.CoreWebView2.NewWindowRequested -= OnNewWindowRequested;
+            Web.CoreWebView2.DownloadStarting -= OnDownloadStarting;
+            Web.CoreWebView2.LaunchingExternalUriScheme -= OnLaunchingExternalUriScheme;
+            Web.CoreWebView2.DocumentTitleChanged -= OnDocumentTitleChanged;
             Web.CoreWebView2.WebMessageReceived += OnWebMessage;
             Web.CoreWebView2.NavigationStarting += OnNavigationStarting;
             Web.CoreWebView2.NewWindowRequested += OnNewWindowRequested;
@@ -145,7 +153,7 @@ public sealed partial class WebTabPage : UserControl
     {
         MelmenoBridge.Route(json, new MelmenoBridge.Handlers
         {
-            OnDownload = AddDownload,
+            OnDownload = url => AddDownload(url),
             OnNavigate = url =>
             {
                 AppLog.Info("web", "bridge navigate url=" + url);
@@ -200,7 +208,7 @@ public sealed partial class WebTabPage : UserControl
         args.Cancel = true;
         args.Handled = true;
         if (TryHandlePublishedResourceTorrentUri(uri)) return;
-        AddDownload(uri);
+        AddDownload(uri, torrentFile: true);
     }
 
     private void OnNavigationStarting(CoreWebView2 sender, CoreWebView2NavigationStartingEventArgs args)
@@ -316,12 +324,13 @@ public sealed partial class WebTabPage : UserControl
 
     // ───── 下载 ─────
 
-    private async void AddDownload(string magnetOrUrl)
+    /// <summary>torrentFile: the web view already knows the URL serves a .torrent (its result file).</summary>
+    private async void AddDownload(string magnetOrUrl, bool torrentFile = false)
     {
         if (_confirmPending) return;
 
         bool isMagnet = magnetOrUrl.StartsWith("magnet:", StringComparison.OrdinalIgnoreCase);
-        bool isTorrent = IsTorrentDownloadUri(magnetOrUrl);
+        bool isTorrent = torrentFile || IsTorrentDownloadUri(magnetOrUrl);
         if (!isMagnet && !isTorrent) return;
         _confirmPending = true;
         try
@@ -627,14 +636,23 @@ public sealed partial class WebTabPage : UserControl
 
     private async Task ShowInfoAsync(string message)
     {
-        _ = await new ContentDialog
+        try
         {
-            XamlRoot = XamlRoot,
-            Title = "提示",
-            Content = message,
-            CloseButtonText = "好",
-            DefaultButton = ContentDialogButton.Close,
-        }.ShowAsync();
+            _ = await new ContentDialog
+            {
+                XamlRoot = XamlRoot,
+                Title = "提示",
+                Content = message,
+                CloseButtonText = "好",
+                DefaultButton = ContentDialogButton.Close,
+            }.ShowAsync();
+        }
+        catch (Exception ex)
+        {
+            // Only one dialog can be open at a time; the callers are async void, so the message
+            // is then only logged.
+            AppLog.Warn("web", $"info dialog not shown ({ex.Message}): {message}");
+        }
     }
 
     private static string MagnetDisplayName(string magnet)
