@@ -90,7 +90,7 @@ public sealed class ChatClient : IChatClient, IAsyncDisposable
 			try
 			{
 				await SendRawAsync(ChatProtocolCodec.Serialize(new Dictionary<string, object?> { ["cmd"] = "logout" }), ct).ConfigureAwait(false);
-				await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "logout", ct).ConfigureAwait(false);
+				await ws.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "logout", ct).ConfigureAwait(false);
 			}
 			catch (WebSocketException)
 			{
