@@ -261,8 +261,8 @@ public sealed partial class DownloadSettingsPanel : UserControl
         StatusText.Text = applyError is not null
             ? $"已保存，但未能应用到下载任务：{applyError}"
             : imported > 0
-            ? $"已保存并导入 {imported} 个下载任务。当前上传模式：{(UploadModeBox.SelectedItem as UploadModeItem)?.Text ?? settings.UploadMode}"
-            : $"已保存。当前上传模式：{(UploadModeBox.SelectedItem as UploadModeItem)?.Text ?? settings.UploadMode}";
+                ? $"已保存并导入 {imported} 个下载任务。当前上传模式：{(UploadModeBox.SelectedItem as UploadModeItem)?.Text ?? settings.UploadMode}"
+                : $"已保存。当前上传模式：{(UploadModeBox.SelectedItem as UploadModeItem)?.Text ?? settings.UploadMode}";
     }
 
     private void RenderUploadModeHelp(string mode)
