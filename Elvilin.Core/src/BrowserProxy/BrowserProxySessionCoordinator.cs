@@ -235,10 +235,7 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
                 StateChanged?.Invoke(State);
                 LogStage(BrowserProxyStage.CoreStart, "/api/browser-vpn/session/start", 200, BrowserProxyFailureKind.None);
                 _stateLoop = Task.Run(() => StateLoopAsync(_runCts.Token));
-                _ticketLoop = Task.Run(async () =>
-                {
-                    await TicketLoopAsync(ticket, ticketCts.Token);
-                });
+                _ticketLoop = Task.Run(() => TicketLoopAsync(ticket, ticketCts.Token));
                 return State;
             }
             catch
@@ -417,7 +414,7 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
             // The paid total is handled the same way: the larger of the server paid bytes and the
             // baseline plus the local estimate. Only the growth past what was already projected
             // reaches the wallet.
-            var effectivePaid = Math.Max((double)snapshot.PaidDownloadBytes, _paidBaseline + _localEstimatedPaidBytes);
+            var effectivePaid = Math.Max(snapshot.PaidDownloadBytes, _paidBaseline + _localEstimatedPaidBytes);
             locallyProjectedPaid = Math.Max(0, effectivePaid - _lastProjectedPaidBytes);
             _lastProjectedPaidBytes = Math.Max(_lastProjectedPaidBytes, effectivePaid);
         }
@@ -521,10 +518,7 @@ public sealed class BrowserProxySessionCoordinator : IAsyncDisposable
                     LogStage(BrowserProxyStage.CoreReconnect, "/api/vpn/ticket", 200, BrowserProxyFailureKind.None);
                     var ticketCts = CancellationTokenSource.CreateLinkedTokenSource(runToken);
                     _ticketCts = ticketCts;
-                    _ticketLoop = Task.Run(async () =>
-                    {
-                        await TicketLoopAsync(ticket, ticketCts.Token);
-                    });
+                    _ticketLoop = Task.Run(() => TicketLoopAsync(ticket, ticketCts.Token));
                     return;
                 }
                 catch (OperationCanceledException) when (runToken.IsCancellationRequested)

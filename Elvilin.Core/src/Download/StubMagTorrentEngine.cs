@@ -67,7 +67,7 @@ public sealed class StubMagTorrentEngine : IMagTorrentEngine
     {
         // Takes the first 40-hex-digit run anywhere in the string, so a path holding a longer hex
         // run yields only its first 40 digits.
-        var match = System.Text.RegularExpressions.Regex.Match(value, "[0-9a-fA-F]{40}");
+        var match = Regex.Match(value, "[0-9a-fA-F]{40}");
         // Lower-cased so that "ABC..." and "abc..." sources produce the same hash and cache path.
         return match.Success ? match.Value.ToLowerInvariant() : null;
     }

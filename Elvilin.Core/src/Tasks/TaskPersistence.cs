@@ -181,9 +181,7 @@ ON CONFLICT(info_hash) DO UPDATE SET
             cmd.Parameters.AddWithValue("$dt", task.DownloadTypeValue);
             cmd.Parameters.AddWithValue("$o", (object?)task.OwnerUserId ?? DBNull.Value);
             cmd.Parameters.AddWithValue("$lp", (object?)task.LocalSavePath ?? DBNull.Value);
-            // Any value other than false is stored as 1, so if AccelerateEnabled is nullable, null
-            // is saved as enabled.
-            cmd.Parameters.AddWithValue("$ae", task.AccelerateEnabled != false ? 1 : 0);
+            cmd.Parameters.AddWithValue("$ae", task.AccelerateEnabled ? 1 : 0);
             cmd.Parameters.AddWithValue("$um", task.UploadModeValue);
             cmd.Parameters.AddWithValue("$ce", task.CurrencyEarned);
             cmd.Parameters.AddWithValue("$cs", task.CurrencySpent);
