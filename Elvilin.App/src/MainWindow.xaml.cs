@@ -932,8 +932,8 @@ public sealed partial class MainWindow : Window
             return;
         }
         // magnet wins over url when both are present.
-        var videoUrl = QueryValue(uri, "magnet") ?? QueryValue(uri, "url");
-        if (string.IsNullOrWhiteSpace(videoUrl))
+        var link = QueryValue(uri, "magnet") ?? QueryValue(uri, "url");
+        if (string.IsNullOrWhiteSpace(link))
         {
             return;
         }
@@ -951,7 +951,7 @@ public sealed partial class MainWindow : Window
         }
         if (page is DownloadPage downloadPage)
         {
-            await downloadPage.AddExternalDownloadAsync(videoUrl);
+            await downloadPage.AddExternalDownloadAsync(link);
         }
     }
 

@@ -47,8 +47,8 @@ internal static class AccountState
                 {
                     // The data is bound to the current Windows user, so another user account
                     // cannot decrypt this file.
-                    var encrypted = ProtectedData.Unprotect(File.ReadAllBytes(ProtectedPath), null, DataProtectionScope.CurrentUser);
-                    var account = JsonSerializer.Deserialize<AccountStateSnapshot>(Encoding.UTF8.GetString(encrypted));
+                    var decrypted = ProtectedData.Unprotect(File.ReadAllBytes(ProtectedPath), null, DataProtectionScope.CurrentUser);
+                    var account = JsonSerializer.Deserialize<AccountStateSnapshot>(Encoding.UTF8.GetString(decrypted));
                     if (account is not null) return account;
                 }
             }

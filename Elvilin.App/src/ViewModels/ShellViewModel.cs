@@ -59,7 +59,7 @@ public sealed class ShellViewModel
         var homeTabs = _config.GetHomeTabs();
         var hasMyResources = homeTabs.Any(t => t.Name.Equals("myResources", StringComparison.OrdinalIgnoreCase));
         var hasChat = homeTabs.Any(t => t.Name.Equals("chat", StringComparison.OrdinalIgnoreCase));
-        var chatAdded = false;
+        var myResourcesAdded = false;
 
         foreach (var d in homeTabs)
         {
@@ -76,9 +76,7 @@ public sealed class ShellViewModel
                 if (!hasMyResources)
                 {
                     Tabs.Add(new TabItemVm("myResources", "我的资源", SfToFluentGlyph("tray.full", "myResources")));
-                    // Despite the name, this flag records that 我的资源 was inserted after the
-                    // download tab, so the fallback after the loop is skipped.
-                    chatAdded = true;
+                    myResourcesAdded = true;
                 }
                 // Chat is placed right after the download tab when the config lacks it; the check
                 // after the loop sees it in Tabs and does not add a second one.
@@ -90,7 +88,7 @@ public sealed class ShellViewModel
         }
         // Added here only when the download branch did not already append it; a config with no
         // download tab still gets 我的资源 at the end, and never twice.
-        if (!chatAdded && !hasMyResources)
+        if (!myResourcesAdded && !hasMyResources)
         {
             Tabs.Add(new TabItemVm("myResources", "我的资源", SfToFluentGlyph("tray.full", "myResources")));
         }

@@ -229,7 +229,7 @@ namespace Elvilin.App.Views
 
             if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
             // The category is empty when nothing is selected. External adds pass no category.
-            var destinationDir = Elvilin.App.Composition.AppPaths.DefaultDownloadDir();
+            var destinationDir = AppPaths.DefaultDownloadDir();
             var category = (categoryBox.SelectedItem as CategoryOption)?.Value ?? "";
 
             try
@@ -303,7 +303,7 @@ namespace Elvilin.App.Views
                 // External links can arrive before the page has used the manager, so it is
                 // initialized first.
                 await dm.InitializeAsync();
-                var destinationDir = Elvilin.App.Composition.AppPaths.DefaultDownloadDir();
+                var destinationDir = AppPaths.DefaultDownloadDir();
                 // A link that is not magnet or http(s) raises an exception, which the catch below
                 // turns into the same status text and error dialog as a failed queue call.
                 var result = link.StartsWith("magnet:", StringComparison.OrdinalIgnoreCase)
@@ -605,12 +605,12 @@ namespace Elvilin.App.Views
             if (!string.IsNullOrWhiteSpace(legacyOverride))
                 return legacyOverride;
 
-            var base_ = appData.MagserverUrl?.Trim();
-            if (string.IsNullOrWhiteSpace(base_))
+            var baseUrl = appData.MagserverUrl?.Trim();
+            if (string.IsNullOrWhiteSpace(baseUrl))
                 return "";
 
-            var slash = base_.EndsWith("/", StringComparison.Ordinal) ? "" : "/";
-            return base_ + slash + "php/publish/publish-info.php?vipName=" + Uri.EscapeDataString(appData.VipName);
+            var slash = baseUrl.EndsWith("/", StringComparison.Ordinal) ? "" : "/";
+            return baseUrl + slash + "php/publish/publish-info.php?vipName=" + Uri.EscapeDataString(appData.VipName);
         }
 
         private void ClosePublish_Click(object sender, RoutedEventArgs e) => CloseInlinePublish();
@@ -756,7 +756,7 @@ namespace Elvilin.App.Views
                         await App.Services.GetRequiredService<DownloadManager>().PrepareForAccountLogoutAsync());
                     // The navigation tabs are rebuilt only when the title actually changed the
                     // stored account, so title updates that do not change it leave the tabs alone.
-                    if (applied && (object)App.MainWindow is MainWindow mw)
+                    if (applied && App.MainWindow is MainWindow mw)
                         mw.ReloadNavigationTabs();
                     // A title that applies nothing keeps the overlay open. It closes as successful
                     // only once a member name is present.

@@ -2,7 +2,6 @@ using Elvilin.App.Bridge;
 using Elvilin.App.Composition;
 using Elvilin.App.Config;
 using Elvilin.Core;
-using CoreAppData = Elvilin.Core.AppData;
 using Elvilin.Core.Api;
 using Elvilin.Core.Diagnostics;
 using Elvilin.Core.Download;
@@ -487,7 +486,7 @@ public sealed partial class WebTabPage : UserControl
     private async Task<bool> ShowRechargeForPurchaseAsync()
     {
         var cfg = App.Services.GetRequiredService<MacConfig>();
-        var data = App.Services.GetRequiredService<CoreAppData>();
+        var data = App.Services.GetRequiredService<AppData>();
         var url = cfg.GetVipUrl("rechargeUrl", data, "recharge", "", "magcoin", "purchase");
         if (string.IsNullOrWhiteSpace(url))
         {
@@ -695,9 +694,9 @@ public sealed partial class WebTabPage : UserControl
     /// <summary>本地页面文件夹：WebAssets/loc_zh 或 WebAssets/loc_en，按当前界面语言选择（虚拟主机映射，WebView2 用）。</summary>
     private static string ResolveWebAssetsFolder()
     {
-        var app = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName
+        var localeFolder = System.Globalization.CultureInfo.CurrentUICulture.TwoLetterISOLanguageName
             .Equals("zh", StringComparison.OrdinalIgnoreCase) ? "loc_zh" : "loc_en";
-        return Path.Combine(AppContext.BaseDirectory, "WebAssets", app);
+        return Path.Combine(AppContext.BaseDirectory, "WebAssets", localeFolder);
     }
 
     private void ShowError(string msg)
