@@ -21,10 +21,10 @@ internal sealed class ElvilinChatHostContext : IChatHostContext
     public string DisplayName => _appData.VipName;
     public string PasswordOrDeviceToken => _appData.DeviceId;
     public string DeviceId => _appData.DeviceId;
-    public string BundleId => "melmeno.windows";
-    public string TermType => "windows";
-    public string SoftVersion => "1.0";
-    public int CodeVersion => 4;
+    public string BundleId => AppVersionInfo.BundleId;
+    public string TermType => AppVersionInfo.TermType;
+    public string SoftVersion => AppVersionInfo.SoftVersion;
+    public int CodeVersion => AppVersionInfo.CodeVer;
     public Uri WebSocketUrl => new(BuildWebSocketUrl());
     public string DataDirectory => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),

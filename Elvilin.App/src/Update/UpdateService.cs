@@ -1,3 +1,4 @@
+using Elvilin.App.Composition;
 using Elvilin.App.Config;
 
 namespace Elvilin.App.Update;
@@ -22,7 +23,7 @@ public sealed class UpdateService
 
     public UpdateDecision Check(bool manual = false)
     {
-        const int localVersion = 0x04;
+        const int localVersion = AppVersionInfo.CodeVer;
 
         // With NewVer missing, it defaults to the local version, so isLatest is true and no prompt
         // is made.
