@@ -69,24 +69,7 @@ public sealed partial class WebTabPage : UserControl
             // 注入 JS 桥：用 WebView2 自带的 chrome.webview.postMessage 承载，避开"未知自定义 scheme 被下载
             // 拦截"的问题。三种调用形式都接到同一通道（window.melmeno.notify / webkit / chrome.webview）；
             // postMessage 上传的是字符串，C# 侧按 JSON 解析。
-            await Web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(
-                "(function () {\n" +
-                "  if (window.__elvilinBridgeInstalled) return;\n" +
-                "  window.__elvilinBridgeInstalled = true;\n" +
-                "  function send(m) {\n" +
-                "    try { window.chrome.webview.postMessage(typeof m === 'string' ? m : JSON.stringify(m)); }\n" +
-                "    catch (e) {}\n" +
-                "  }\n" +
-                "  window.webkit = window.webkit || {};\n" +
-                "  window.webkit.messageHandlers = window.webkit.messageHandlers || {};\n" +
-                "  window.webkit.messageHandlers.melmeno = { postMessage: function (m) { send(m); } };\n" +
-                "  window.melmeno = window.melmeno || {};\n" +
-                "  window.melmeno.notify = function (j) { send(j); };\n" +
-                "  window.chrome = window.chrome || {};\n" +
-                "  window.chrome.webview = window.chrome.webview || {};\n" +
-                "  window.chrome.webview.hostObjects = window.chrome.webview.hostObjects || {};\n" +
-                "  window.chrome.webview.hostObjects.melmeno = { notify: function (j) { send(j); } };\n" +
-                "})();");
+            await Web.CoreWebView2.AddScriptToExecuteOnDocumentCreatedAsync(MelmenoBridge.ShimScript);
 
             // A reattach without preserved state loads again: the handlers are taken off first, so
             // each is attached once.
