@@ -67,7 +67,7 @@ public sealed class BytesPerSecondTextConverter : IValueConverter
     {
         var bps = value switch
         {
-            long l => (double)l,
+            long l => l,
             int i => i,
             double d => d,
             _ => 0d

@@ -334,7 +334,7 @@ public sealed class PublishedResourceDetailPanel : UserControl
     {
         var task = LocalTask();
         // Only "seeding" shows a peer count. Any other status is shown as its raw text.
-        return task is null ? "本机无对应任务" : task.Status == "seeding" ? $"做种中（{task.PeerCount} peer）" : task.Status.ToString();
+        return task is null ? "本机无对应任务" : task.Status == "seeding" ? $"做种中（{task.PeerCount} peer）" : task.Status;
     }
 
     /// <summary>
